@@ -65,8 +65,32 @@ namespace TORLATIX.Data
     public enum DbDataTransferType
     {
         Unknown = 0,
+        Default = Unknown,
         Add = 1,
         Modify = 2,
         Delete = 3
+    }
+    ///-------------------------------------------------------
+    /// <summary>
+    /// Fehlernummern für Data.GenerateError (DataConnector)
+    /// </summary>
+    ///-------------------------------------------------------
+    public enum DataError
+    {
+        Exception_Occured = 1,
+        Unknown_DatabaseType = 2,
+        Null_DataSource = 4,
+        Null_DatabaseName = 5,
+        Null_DataSource_DatabasePath = 6
+    }
+    ///-------------------------------------------------------
+    /// <summary>
+    /// Fehlernummern für Data.GenerateError (XML)
+    /// </summary>
+    ///-------------------------------------------------------
+    public static class DataErrors
+    {
+        public const int CannotCreateDatabase = 8;
+        public const int CannotCreateConnection = 13;
     }
 }

@@ -344,6 +344,11 @@ namespace TORLATIX.Data
                 m_connection = null;
             }
         }
+        public int Save()
+        {
+            // Saves the pending changes of the entity context; without a context nothing is saved.
+            return Context?.SaveChanges() ?? 0;
+        }
         public void ChangeDatabase(string database)
         {
             if (m_provider != null)

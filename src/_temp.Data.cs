@@ -13,7 +13,7 @@ namespace TORLATIX.Data
     /// <summary>
     /// Warning: this module is also used in GeoCan migration!!!
     /// </summary>
-    public static class Data
+    public static partial class Data
     {
 
         public const string CLASS_NAME = "TORLATIX.Data.Data";

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using TORLATIX.Data.QueryFilters;
 
 namespace TORLATIX.Data.MSSQL
 {

@@ -335,7 +335,7 @@ namespace TORLATIX.Data.ORACLE {
         /// <param name="error">The error message in the case of any occurred errors.</param>
         /// <returns>Determines if the database has been successfully created, FALSE otherwise.</returns>
         public static bool CreateDatabase(string dataSource, string databaseName, string onFolder, string userName, string password, out Exception error) {
-            var functionName = AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
+            var functionName = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
             Logging.FunctionEntry(functionName, "CreateDatabase");
 
             error = null;
@@ -369,7 +369,7 @@ namespace TORLATIX.Data.ORACLE {
                 return true;
             } catch (Exception ex) {
                 error = ex;
-                GenerateError(functionName, "CreateDatabase", (int)CoreLib.ERROR_CODES.CREATE_DATABASE_ERROR, ex, new object[] { sqlCommand });
+                Data.GenerateError(functionName, "CreateDatabase", (int)CoreLib.ERROR_CODES.CREATE_DATABASE_ERROR, ex, new object[] { sqlCommand });
                 return false;
             } finally {
                 // The connection is closed in every case, including when Open fails after the
@@ -389,7 +389,7 @@ namespace TORLATIX.Data.ORACLE {
         /// <param name="error">The error message in the case of any occurred errors.</param>
         /// <returns>Determines if the database has been successfully dropped, FALSE otherwise.</returns>
         public static bool DropDatabase(string dataSource, string databaseName, string userName, string password, out Exception error) {
-            var functionName = AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
+            var functionName = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
             Logging.FunctionEntry(functionName, "DropDatabase");
             error = null;
             Logging.FunctionExit(functionName, "DropDatabase");
@@ -509,7 +509,7 @@ namespace TORLATIX.Data.ORACLE {
         /// <param name="error">A return object of the error occurred while query execution.</param>
         /// <returns>Determines whether the backup writings are successfully finished, in that case TRUE is returned.</returns>
         public override bool BackupTo(string filePath, string description, out Exception error) {
-            var functionName = AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
+            var functionName = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
             Logging.FunctionEntry(functionName, "CreateDatabase");
 
             error = null;
@@ -549,7 +549,7 @@ namespace TORLATIX.Data.ORACLE {
             } catch (Exception ex) {
                 error = ex;
                 if (logger != null) logger.WriteText(ex.Message);
-                GenerateError(functionName, "CreateDatabase", (int)CoreLib.ERROR_CODES.FILEIO_ERROR, ex, new object[] { filePath });
+                Data.GenerateError(functionName, "CreateDatabase", (int)CoreLib.ERROR_CODES.FILEIO_ERROR, ex, new object[] { filePath });
                 return false;
             } finally {
                 // The description file is closed on every path, so a partly written file is still

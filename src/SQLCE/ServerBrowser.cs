@@ -7,10 +7,8 @@ using System.Text;
 
 using TORLATIX;
 using TORLATIX.Core;
-using TORLATIX.Core.Xml;
 using TORLATIX.Data;
 
-using TORLATIX.Core.LogExceptions;
 
 namespace TORLATIX.Data.SQLCE
 {

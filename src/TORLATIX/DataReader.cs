@@ -104,7 +104,7 @@ namespace TORLATIX
         /// <param name="selectSql">Select string to prepare. If null use a default select: "SELECT * FROM table"</param>
         /// <param name="fields">Map for SQL fields/props to LOGICAL fields</param>
         /// <returns>Result of prepare</returns>
-        public override bool PrepareMapping(string table, string selectSql, Dictionary<string, Data.BaseReader.FieldProperty> fields, out Exception error)
+        public override bool PrepareMapping(string table, string selectSql, Dictionary<string, BaseReader.FieldProperty> fields, out Exception error)
         {
           // The caller's dictionary is filled in place and kept by the reader, so the caller sees
           // the indexes assigned here.

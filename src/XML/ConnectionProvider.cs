@@ -8,7 +8,7 @@ using System.Linq;
 using System.Xml;
 using TORLATIX.Core;
 using TORLATIX.Data;
-using static TORLATIX.Core.BaseReader;
+using static TORLATIX.Data.BaseReader;
 
 namespace TORLATIX.Data.XML
 {
