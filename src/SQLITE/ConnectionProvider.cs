@@ -320,9 +320,9 @@ namespace TORLATIX.Data.SQLITE
                 File.Delete(dbFile);
                 File.Copy(tempDb, dbFile);
                 File.Delete(tempDb);
+                converted = true;
             }
 
-            // The result is always false here, because nothing sets it to true.
             return converted;
         }
         #endregion
