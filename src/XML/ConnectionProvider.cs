@@ -156,7 +156,8 @@ namespace TORLATIX.Data.XML
             m_connectionInfo.ServerError = null;
             try
             {
-                string dataSource = Data.GetPartFromConnectionString(m_connectionString, "Data Source=");
+                // The XML connection string is the bare path of the file or folder.
+                string dataSource = m_connectionString;
                 string pathToFilename;
                 // The data source may name either the XML file or the folder holding it; write
                 // access is tested on the folder in both cases.
