@@ -906,12 +906,12 @@ namespace TORLATIX.Data
             if (string.IsNullOrWhiteSpace(format))
             {
                 // This format is used for every point of every line.
-                format = "{0.########}";
+                format = "0.########";
             }
 
             var startPos = multiLineWkt.IndexOf("(");
             var endPos = multiLineWkt.LastIndexOf(")");
-            multiLineWkt = multiLineWkt.Substring(startPos, multiLineWkt.Length - endPos);
+            multiLineWkt = multiLineWkt.Substring(startPos, endPos - startPos + 1);
 
             // Each "),(" boundary becomes a line break, so each part is parsed as its own line.
             multiLineWkt = multiLineWkt.Replace("),(", ")\n(");
@@ -1030,8 +1030,8 @@ namespace TORLATIX.Data
                         {
                             pointsAsValue[posIndex] =
                                 decimal.Parse(pointValues[i], CultureInfo.InvariantCulture);
-                            posIndex++;
                         }
+                        posIndex++;
                     }
                 }
 
