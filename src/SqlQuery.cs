@@ -437,11 +437,11 @@ namespace TORLATIX.Data
         /// <returns> The current object to enable method chaining. </returns>
         public SqlQuery End(string end = ";")
         {
-            // Without ORDER BY a closing bracket is appended, assuming a WHERE group is still
-            // open; a statement without WHERE and ORDER BY thus ends with an unmatched bracket.
+            // A closing bracket is appended only while a WHERE group is still open, that is when
+            // neither GROUP BY nor ORDER BY has closed it.
             m_sql = m_sql.Trim();
 
-            if (m_hasOrder)
+            if (m_hasOrder || !m_hasWhere)
                 m_sql += end;
             else
                 m_sql = m_sql + ")" + end;
