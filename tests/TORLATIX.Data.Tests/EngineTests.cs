@@ -12,20 +12,8 @@ namespace TORLATIX.Data.Tests
     /// <summary>
     /// MSSQL, ORACLE, SQLCE and Access have no engine or server here; their engine-free paths run.
     /// </summary>
-    public class EngineTests : IDisposable
+    public class EngineTests : TempFolder
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
-
-        public EngineTests()
-        {
-            Directory.CreateDirectory(m_folder);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_folder, true);
-        }
-
         private static Dictionary<string, BaseReader.FieldProperty> Mapping() => new Dictionary<string, BaseReader.FieldProperty>
         {
             ["KEY"] = new BaseReader.FieldProperty { Name = "KEY", Type = "GUID", Index = 0 },

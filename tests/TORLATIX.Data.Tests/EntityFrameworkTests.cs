@@ -1,6 +1,5 @@
 using System;
 using System.Data.Entity.Core.EntityClient;
-using System.Data.SQLite;
 using System.IO;
 using TORLATIX.Data;
 using Xunit;
@@ -10,14 +9,12 @@ namespace TORLATIX.Data.Tests
     /// <summary>
     /// A child DataConnector opens the Model metadata (Model/SQLITE) over its parent's SQLite file.
     /// </summary>
-    public class EntityFrameworkTests : IDisposable
+    public class EntityFrameworkTests : TempFolder
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "ef-" + Guid.NewGuid().ToString("N"));
         private readonly DataConnector m_parent;
 
         public EntityFrameworkTests()
         {
-            Directory.CreateDirectory(m_folder);
             DataConnector.MetaResourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Model");
             DataConnector.CreateDatabase(DatabaseType.SQLITE, m_folder, "Items", null, null, null, out Exception error);
             m_parent = new DataConnector(DatabaseType.SQLITE, m_folder, "Items");
@@ -25,12 +22,11 @@ namespace TORLATIX.Data.Tests
             m_parent.ExecuteCommand("INSERT INTO ITEM (NAME) VALUES ('first'), ('second')", out error);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             m_parent.Dispose();
             DataConnector.UseMetadataWorkspace = true;
-            SQLiteConnection.ClearAllPools();
-            Directory.Delete(m_folder, true);
+            base.Dispose();
         }
 
         private static string ReadNames(EntityConnection connection)

@@ -168,34 +168,24 @@ namespace TORLATIX.Data.Tests
         }
     }
 
-    public class SqlQueryTests
+    public class SqlQueryTests : TempFolder
     {
         [Fact]
         public void BuiltQueryRunsOnSQLite()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "query-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
+            DataConnector.CreateDatabase(DatabaseType.SQLITE, m_folder, "Q", null, null, null, out Exception error);
+            using (var connector = new DataConnector(DatabaseType.SQLITE, m_folder, "Q"))
             {
-                DataConnector.CreateDatabase(DatabaseType.SQLITE, folder, "Q", null, null, null, out Exception error);
-                using (var connector = new DataConnector(DatabaseType.SQLITE, folder, "Q"))
-                {
-                    connector.ExecuteCommand("CREATE TABLE SITE (NAME NVARCHAR(50), DEPTH FLOAT); INSERT INTO SITE VALUES ('O''Brien', 1), ('North', 2), ('South', 3)", out error);
-                    string sql = connector.CreateQuery()._SELECT_("S.NAME n")._FROM_("SITE")._AS_("S")
-                        ._WHERE_()._CRITERIA_("NAME", "=", "O'Brien")._OR_()._CRITERIA_("DEPTH", ">", "2.5", "NUM")._ORDERBY_("NAME").End().ToString();
-                    Assert.Equal("SELECT [S].[NAME] n FROM [SITE] AS [S] WHERE ( ([NAME] = 'O''Brien') OR ([DEPTH] > 2.5) ) ORDER BY [NAME];", sql);
-                    Assert.Equal("O'Brien", connector.ExecuteScalar(sql, out error));
+                connector.ExecuteCommand("CREATE TABLE SITE (NAME NVARCHAR(50), DEPTH FLOAT); INSERT INTO SITE VALUES ('O''Brien', 1), ('North', 2), ('South', 3)", out error);
+                string sql = connector.CreateQuery()._SELECT_("S.NAME n")._FROM_("SITE")._AS_("S")
+                    ._WHERE_()._CRITERIA_("NAME", "=", "O'Brien")._OR_()._CRITERIA_("DEPTH", ">", "2.5", "NUM")._ORDERBY_("NAME").End().ToString();
+                Assert.Equal("SELECT [S].[NAME] n FROM [SITE] AS [S] WHERE ( ([NAME] = 'O''Brien') OR ([DEPTH] > 2.5) ) ORDER BY [NAME];", sql);
+                Assert.Equal("O'Brien", connector.ExecuteScalar(sql, out error));
 
-                    string max = connector.CreateQuery()._SELECT_("NAME")._AGGREGATE_("MAX", "DEPTH", "M")._FROM_("SITE").End().ToString();
-                    Assert.Equal("SELECT [NAME],MAX([DEPTH]) AS [M] FROM [SITE];", max);
-                    Assert.Equal("South", connector.ExecuteScalar(max, out error));
-                    Assert.Null(error);
-                }
-            }
-            finally
-            {
-                System.Data.SQLite.SQLiteConnection.ClearAllPools();
-                Directory.Delete(folder, true);
+                string max = connector.CreateQuery()._SELECT_("NAME")._AGGREGATE_("MAX", "DEPTH", "M")._FROM_("SITE").End().ToString();
+                Assert.Equal("SELECT [NAME],MAX([DEPTH]) AS [M] FROM [SITE];", max);
+                Assert.Equal("South", connector.ExecuteScalar(max, out error));
+                Assert.Null(error);
             }
         }
 
@@ -231,7 +221,7 @@ namespace TORLATIX.Data.Tests
         }
     }
 
-    public class BulkCommandTests
+    public class BulkCommandTests : TempFolder
     {
         private static Dictionary<string, BaseReader.FieldProperty> Mapping() => new Dictionary<string, BaseReader.FieldProperty>
         {
@@ -275,36 +265,26 @@ namespace TORLATIX.Data.Tests
         [Fact]
         public void ExecuteHandsTheScriptToTheConnector()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "bulk-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
+            using (var connector = new DataConnector(DatabaseType.SQLITE, m_folder, "B"))
             {
-                using (var connector = new DataConnector(DatabaseType.SQLITE, folder, "B"))
-                {
-                    DataConnector.CreateDatabase(DatabaseType.SQLITE, folder, "B", null, null, null, out Exception error);
-                    connector.ExecuteCommand("CREATE TABLE SITE (NAME NVARCHAR(50), DEPTH FLOAT)", out error);
-                    var bulk = new BulkCommand(DatabaseType.SQLITE, connector);
-                    var insert = new BulkInsert("SITE", Mapping());
-                    insert.SetValues("'North'", "1");
-                    bulk.Insert(insert);
-                    Assert.Equal(-1, bulk.Execute());
-                    Assert.Contains("GO", bulk.LastError.Message);
-                    Assert.Equal(0, bulk.BulkCommandText.Length);
+                DataConnector.CreateDatabase(DatabaseType.SQLITE, m_folder, "B", null, null, null, out Exception error);
+                connector.ExecuteCommand("CREATE TABLE SITE (NAME NVARCHAR(50), DEPTH FLOAT)", out error);
+                var bulk = new BulkCommand(DatabaseType.SQLITE, connector);
+                var insert = new BulkInsert("SITE", Mapping());
+                insert.SetValues("'North'", "1");
+                bulk.Insert(insert);
+                Assert.Equal(-1, bulk.Execute());
+                Assert.Contains("GO", bulk.LastError.Message);
+                Assert.Equal(0, bulk.BulkCommandText.Length);
 
-                    bulk.BulkCommandText.Append("INSERT INTO SITE VALUES ('South', 2);");
-                    Assert.Equal(1, bulk.Execute());
-                    Assert.Null(bulk.LastError);
-                }
-                var compact = new BulkCommand(DatabaseType.SQLCE, new DataConnector(DatabaseType.SQLCE, folder, "C"));
-                compact.Insert(new BulkInsert("SITE", Mapping()));
-                Assert.IsType<NotSupportedException>(compact.LastError);
-                Assert.Equal(1, compact.Execute());
+                bulk.BulkCommandText.Append("INSERT INTO SITE VALUES ('South', 2);");
+                Assert.Equal(1, bulk.Execute());
+                Assert.Null(bulk.LastError);
             }
-            finally
-            {
-                System.Data.SQLite.SQLiteConnection.ClearAllPools();
-                Directory.Delete(folder, true);
-            }
+            var compact = new BulkCommand(DatabaseType.SQLCE, new DataConnector(DatabaseType.SQLCE, m_folder, "C"));
+            compact.Insert(new BulkInsert("SITE", Mapping()));
+            Assert.IsType<NotSupportedException>(compact.LastError);
+            Assert.Equal(1, compact.Execute());
         }
     }
 }

@@ -10,25 +10,8 @@ using SQLiteProvider = TORLATIX.Data.SQLITE.ConnectionProvider;
 
 namespace TORLATIX.Data.Tests
 {
-    public class SQLiteTests : IDisposable
+    public class SQLiteTests : TempFolder
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "sqlite-" + Guid.NewGuid().ToString("N"));
-
-        public SQLiteTests()
-        {
-            Directory.CreateDirectory(m_folder);
-        }
-
-        public void Dispose()
-        {
-            SQLiteConnection.ClearAllPools();
-            foreach (string file in Directory.GetFiles(m_folder, "*", SearchOption.AllDirectories))
-            {
-                File.SetAttributes(file, FileAttributes.Normal);
-            }
-            Directory.Delete(m_folder, true);
-        }
-
         private DataConnector CreateSites(string name = "Sites")
         {
             Assert.True(DataConnector.CreateDatabase(DatabaseType.SQLITE, m_folder, name, m_folder, null, null, out Exception error), error?.ToString());

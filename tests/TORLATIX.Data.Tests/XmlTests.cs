@@ -8,20 +8,8 @@ using Xunit;
 
 namespace TORLATIX.Data.Tests
 {
-    public class XmlTests : IDisposable
+    public class XmlTests : TempFolder
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "xml-" + Guid.NewGuid().ToString("N"));
-
-        public XmlTests()
-        {
-            Directory.CreateDirectory(m_folder);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_folder, true);
-        }
-
         /// <summary>
         /// Writes Sites.xml with a SITE table of two rows and a SYSVER table of one version row.
         /// </summary>
