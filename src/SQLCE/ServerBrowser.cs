@@ -9,7 +9,6 @@ using TORLATIX;
 using TORLATIX.Core;
 using TORLATIX.Data;
 
-
 namespace TORLATIX.Data.SQLCE
 {
     /// <summary>
