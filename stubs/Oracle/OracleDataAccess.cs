@@ -17,15 +17,18 @@ namespace Oracle.DataAccess.Client
         protected override DbCommand CreateDbCommand() => CreateCommand();
     }
 
+    /// <summary>
+    /// Writes the settings that src/ sets into the connection string.
+    /// </summary>
     public class OracleConnectionStringBuilder : DbConnectionStringBuilder
     {
-        public string DataSource { get => (string)this["Data Source"]; set => this["Data Source"] = value; }
-        public string UserID { get => (string)this["User Id"]; set => this["User Id"] = value; }
-        public string Password { get => (string)this["Password"]; set => this["Password"] = value; }
-        public bool PersistSecurityInfo { get => bool.Parse(this["Persist Security Info"].ToString()); set => this["Persist Security Info"] = value; }
-        public string DBAPrivilege { get => (string)this["DBA Privilege"]; set => this["DBA Privilege"] = value; }
-        public int ConnectionTimeout { get => int.Parse(this["Connection Timeout"].ToString()); set => this["Connection Timeout"] = value; }
-        public bool Pooling { get => bool.Parse(this["Pooling"].ToString()); set => this["Pooling"] = value; }
+        public string DataSource { set => this["Data Source"] = value; }
+        public string UserID { set => this["User Id"] = value; }
+        public string Password { set => this["Password"] = value; }
+        public bool PersistSecurityInfo { set => this["Persist Security Info"] = value; }
+        public string DBAPrivilege { set => this["DBA Privilege"] = value; }
+        public int ConnectionTimeout { set => this["Connection Timeout"] = value; }
+        public bool Pooling { set => this["Pooling"] = value; }
     }
 
     public enum OracleDbType

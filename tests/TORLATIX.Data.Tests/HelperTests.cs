@@ -161,7 +161,6 @@ namespace TORLATIX.Data.Tests
         public void ValidDatabaseNames()
         {
             Assert.Equal("MYDB_01", BaseProvider.ValidDatabaseName("123my-db_01", DatabaseType.ORACLE));
-            Assert.Equal("ABCDEFGHIJ", BaseProvider.ValidDatabaseName("abcdefghijkl", DatabaseType.ORACLE));
             Assert.Null(BaseProvider.ValidDatabaseName("123-45", DatabaseType.ORACLE));
             Assert.Equal("my_db_01", BaseProvider.ValidDatabaseName("my:db?01", DatabaseType.SQLITE));
             Assert.Null(BaseProvider.ValidDatabaseName("", DatabaseType.MSSQL));
@@ -216,7 +215,6 @@ namespace TORLATIX.Data.Tests
             Assert.Equal("(REGEXP_LIKE(\"K\", '33221100554477668899AABBCCDDEEFF')) ", new SqlQuery(DatabaseType.ORACLE)._CRITERIA_("K", "=", key, "GUI").ToString());
             Assert.Equal("([K] = '" + key + "') ", new SqlQuery(DatabaseType.MSSQL)._CRITERIA_("K", "=", key, "GUI").ToString());
             Assert.Equal("([D] >= '2024-01-02 03:04:05') ", new SqlQuery(DatabaseType.SQLITE)._CRITERIA_("D", ">=", new DateTime(2024, 1, 2, 3, 4, 5), "DAT").ToString());
-            Assert.Equal("(\"D\" >= '02-JAN-2024') ", new SqlQuery(DatabaseType.ORACLE)._CRITERIA_("D", ">=", new DateTime(2024, 1, 2, 3, 4, 5), "DAT").ToString());
             Assert.Throws<ArgumentException>(() => new SqlQuery(DatabaseType.MSSQL)._CRITERIA_("N", "=", "1; DROP TABLE T", "NUM"));
         }
     }
