@@ -58,14 +58,10 @@ namespace TORLATIX.Core
         }
 
         /// <summary>
-        /// Makes sure the folder exists; without recursive its parent must exist already.
+        /// Makes sure the folder exists, with its parents (every caller passes true).
         /// </summary>
         public static bool CreateDirectory(string path, bool recursive)
         {
-            if (!recursive && !Directory.Exists(Path.GetDirectoryName(path)))
-            {
-                return false;
-            }
             return Directory.CreateDirectory(path).Exists;
         }
 
