@@ -379,7 +379,7 @@ namespace TORLATIX.Data.MSSQL
         sqc.DataSource = dataSource;
         sqc.UserID = string.IsNullOrEmpty (userName) ? "wincan" : userName;
         sqc.Password = string.IsNullOrEmpty (password) ? "wincan" : password;
-        sqc.IntegratedSecurity = true;
+        sqc.IntegratedSecurity = string.IsNullOrEmpty (userName);
         sqc.PersistSecurityInfo = true;
         sqc.ConnectTimeout = 1500;
         connection = new SqlConnection (sqc.ToString ());
@@ -435,6 +435,7 @@ namespace TORLATIX.Data.MSSQL
       + "ALTER DATABASE [%NEWNAME%] MODIFY FILE (NAME = N'%OLDNAME%_log', NEWNAME = N'%NEWNAME%_log')\n"
       + "ALTER DATABASE [%NEWNAME%] SET MULTI_USER WITH ROLLBACK IMMEDIATE\n";
       SqlConnection connection = null;
+      bool cmdShellEnabled = false;
       try
       {
         if (!IsSafeDatabaseName(oldName) || !IsSafeDatabaseName(newName))
@@ -443,7 +444,7 @@ namespace TORLATIX.Data.MSSQL
         sqc.DataSource = dataSource;
         sqc.UserID = string.IsNullOrEmpty (userName) ? "wincan" : userName;
         sqc.Password = string.IsNullOrEmpty (password) ? "wincan" : password;
-        sqc.IntegratedSecurity = true;
+        sqc.IntegratedSecurity = string.IsNullOrEmpty (userName);
         sqc.PersistSecurityInfo = true;
         sqc.ConnectTimeout = 1500;
         connection = new SqlConnection (sqc.ToString ());
@@ -456,6 +457,7 @@ namespace TORLATIX.Data.MSSQL
           throw new Exception("Cannot read the server file location!");
         string path = Path.GetDirectoryName(dpath.ToString());
         ConfigureCmdShell(connection, 1);
+        cmdShellEnabled = true;
         string oldFile = Path.Combine(path?.ToString() ?? "", oldName + ".MDF");
         string newFile = Path.Combine(path?.ToString() ?? "", newName + ".MDF");
         string oldLogFile = Path.Combine(path?.ToString() ?? "", oldName + "_log.LDF");
@@ -473,11 +475,23 @@ namespace TORLATIX.Data.MSSQL
           .Replace("%NEWLOGFILE%", newLogFile);
         command.ExecuteNonQuery();
         ConfigureCmdShell(connection, 0);
+        cmdShellEnabled = false;
         return true;
       }
       catch (Exception E)
       {
         error = E;
+        // The command shell enabled above is disabled again, whichever step failed.
+        if (cmdShellEnabled)
+        {
+          try
+          {
+            ConfigureCmdShell(connection, 0);
+          }
+          catch (Exception)
+          {
+          }
+        }
         Data.GenerateError(functioname, nameof(RenameDatabase), 8, E, sqlRenameNDDetach);
       }
       finally

@@ -36,8 +36,8 @@ namespace TORLATIX.Data.MSSQL
             error = null;
             try
             {
-                // The connection is closed in finally only if this call opened it. A connection
-                // the caller opened stays open.
+                // A connection this call opened is closed with the reader, or in finally when the
+                // prepare fails. A connection the caller opened stays open.
                 if (m_connector.Connection.State != ConnectionState.Open)
                 {
                     m_connector.Open();
@@ -61,7 +61,7 @@ namespace TORLATIX.Data.MSSQL
                 }
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = m_command;
-                m_dataReader = cmd.ExecuteReader();
+                m_dataReader = cmd.ExecuteReader(closeConnection ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                 return true;
             }
             catch (Exception exc)
@@ -75,7 +75,7 @@ namespace TORLATIX.Data.MSSQL
             }
             finally
             {
-                if (closeConnection)
+                if (closeConnection && m_dataReader == null)
                 {
                     m_connector.Close();
                 }
@@ -113,7 +113,7 @@ namespace TORLATIX.Data.MSSQL
                 }
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = m_command;
-                m_dataReader = cmd.ExecuteReader();
+                m_dataReader = cmd.ExecuteReader(closeConnection ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                 m_fieldCount = m_dataReader.FieldCount;
                 string name;
                 for (int ix = 0; ix < m_fieldCount; ix++)
@@ -161,7 +161,7 @@ namespace TORLATIX.Data.MSSQL
             }
             finally
             {
-                if (closeConnection)
+                if (closeConnection && m_dataReader == null)
                 {
                     m_connector.Close();
                 }

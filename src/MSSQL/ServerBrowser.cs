@@ -88,7 +88,7 @@ namespace TORLATIX.Data.MSSQL
                         // other rows are still listed.
                         try
                         {
-                            dbVersion = reader.GetString(10);
+                            dbVersion = reader.GetValue(11).ToString();
                         }
                         catch
                         {
@@ -145,7 +145,7 @@ namespace TORLATIX.Data.MSSQL
                         dbDate = reader.GetDateTime(6);
                         // Unlike BrowseDatabases, a failure here ends the whole loop. The rows
                         // read so far stay, followed by one error item.
-                        dbVersion = reader.GetString(10);
+                        dbVersion = reader.GetValue(11).ToString();
                         items.Add(new AdvancedItem(new string[] { String.Format("{0}\\{1} -> ({2}, {3})", server, dbName, dbDate.ToShortDateString(), dbVersion) }, dbName));
                     }
                 }

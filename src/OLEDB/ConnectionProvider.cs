@@ -43,10 +43,10 @@ namespace TORLATIX.Data.OLEDB
             string physicalFilePath = Path.Combine(dataSource, databaseName ?? "");
             if ((options ?? "").ToUpperInvariant().Contains("ACC2007"))
             {
-                if (!physicalFilePath.EndsWith(".accdb", StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(databaseName) && !physicalFilePath.EndsWith(".accdb", StringComparison.OrdinalIgnoreCase))
                 {
-                    // The extension is appended only when missing, so "Site" becomes "Site.accdb"
-                    // while "Site.accdb" stays as given.
+                    // The extension is appended only to a database name that lacks it, so "Site"
+                    // becomes "Site.accdb" while "Site.accdb" stays as given.
                     physicalFilePath += ".accdb";
                 }
                 m_connectionString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + physicalFilePath + ";Persist Security Info=True;";
@@ -54,7 +54,7 @@ namespace TORLATIX.Data.OLEDB
             }
             else
             {
-                if (!physicalFilePath.EndsWith(".mdb", StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(databaseName) && !physicalFilePath.EndsWith(".mdb", StringComparison.OrdinalIgnoreCase))
                 {
                     physicalFilePath += ".mdb";
                 }
@@ -657,12 +657,14 @@ namespace TORLATIX.Data.OLEDB
         }
 
         /// <summary>
-        /// dataType carries a SqlDbType value as an int. The size is set only when given, so
-        /// variable-length types keep the provider default otherwise.
+        /// dataType carries a SqlDbType value as an int, which is mapped to its DbType. The size is
+        /// set only when given, so variable-length types keep the provider default otherwise.
         /// </summary>
         public override DbParameter CreateParameter(string fieldName, int dataType, int? size = null)
         {
-            OleDbParameter parameter = new OleDbParameter("@" + fieldName, (SqlDbType)dataType);
+            OleDbParameter parameter = new OleDbParameter();
+            parameter.ParameterName = "@" + fieldName;
+            parameter.DbType = new System.Data.SqlClient.SqlParameter(parameter.ParameterName, (SqlDbType)dataType).DbType;
             parameter.SourceColumn = fieldName;
             if (size.HasValue)
                 parameter.Size = (int)size;

@@ -51,7 +51,7 @@ namespace TORLATIX.Data.OLEDB
                 }
                 command.CommandType = CommandType.Text;
                 command.CommandText = m_command;
-                m_dataReader = command.ExecuteReader();
+                m_dataReader = command.ExecuteReader(shouldClose ? CommandBehavior.CloseConnection : CommandBehavior.Default);
 
                 return true;
             }
@@ -64,10 +64,9 @@ namespace TORLATIX.Data.OLEDB
             }
             finally
             {
-                // When this call opened the connection, it is closed again right after
-                // ExecuteReader, so the returned reader can only be used while the caller keeps
-                // the connection open.
-                if (shouldClose)
+                // When this call opened the connection, it is closed with the reader, or here
+                // when the prepare fails.
+                if (shouldClose && m_dataReader == null)
                 {
                     m_connector.Close();
                 }
@@ -110,7 +109,7 @@ namespace TORLATIX.Data.OLEDB
                 }
                 command.CommandType = CommandType.Text;
                 command.CommandText = m_command;
-                m_dataReader = command.ExecuteReader();
+                m_dataReader = command.ExecuteReader(shouldClose ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                 m_fieldCount = m_dataReader.FieldCount;
 
                 string columnName;
@@ -156,7 +155,7 @@ namespace TORLATIX.Data.OLEDB
             }
             finally
             {
-                if (shouldClose)
+                if (shouldClose && m_dataReader == null)
                 {
                     m_connector.Close();
                 }

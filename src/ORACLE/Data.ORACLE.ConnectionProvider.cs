@@ -115,12 +115,14 @@ namespace TORLATIX.Data.ORACLE {
             // A service containing a dot is treated as a service name and anything else as a SID.
             // "db1\orcl.example" uses SERVICE_NAME=orcl.example, while "db1\XE" uses SID=XE. An
             // empty service also falls to the SID branch.
+            // An encrypted password is decrypted for the connection string only.
+            string loginPassword = isEncrypted ? Data.CryptoLib.DecryptString(password) : password;
             m_connectionString =
                 (service.Contains('.')) ?
                 // using service name
-                $"DATA SOURCE=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST={host})(PORT={port}))) (CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME={service})));User ID={userName};Password={password};" :
+                $"DATA SOURCE=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST={host})(PORT={port}))) (CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME={service})));User ID={userName};Password={loginPassword};" :
                 // using sid
-                $"DATA SOURCE=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST={host})(PORT={port}))) (CONNECT_DATA=(SERVER=DEDICATED)(SID={service})));User ID={userName};Password={password};";
+                $"DATA SOURCE=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST={host})(PORT={port}))) (CONNECT_DATA=(SERVER=DEDICATED)(SID={service})));User ID={userName};Password={loginPassword};";
 
             m_connectionInfo.DatabaseType = DatabaseType.ORACLE;
             m_connectionInfo.DataSource = dataSource;
@@ -188,7 +190,7 @@ namespace TORLATIX.Data.ORACLE {
                 // used as a prefix of the address rather than as a catalog.
                 builder.DataSource = databaseName + "." + m_connectionInfo.ServerOrPath;
                 if (!string.IsNullOrEmpty(m_connectionInfo.UserName)) builder.UserID = m_connectionInfo.UserName;
-                if (!string.IsNullOrEmpty(m_connectionInfo.Password)) builder.Password = m_connectionInfo.Password;
+                if (!string.IsNullOrEmpty(m_connectionInfo.Password)) builder.Password = m_connectionInfo.Encrypted ? Data.CryptoLib.DecryptString(m_connectionInfo.Password) : m_connectionInfo.Password;
                 builder.PersistSecurityInfo = false;
                 if (m_connectionInfo.AsSYSDBA) builder.DBAPrivilege = OPTION_SYSDBA;
                 builder.ConnectionTimeout = 15;
@@ -243,6 +245,7 @@ namespace TORLATIX.Data.ORACLE {
                 // The stored password is encrypted here, while the connection string above holds
                 // it in plain form.
                 m_connectionInfo.Password = Data.CryptoLib.EncryptString(password);
+                m_connectionInfo.Encrypted = true;
                 m_connectionInfo.ConnectionString = m_connectionString; // it's redundant for easier comparision
             }
         }
@@ -524,7 +527,7 @@ namespace TORLATIX.Data.ORACLE {
                 string sourceDbfFile = m_connectionInfo.UserName;
                 // The file is copied only while the tablespace is in backup mode. END BACKUP must
                 // follow the copy, or the tablespace stays in backup mode.
-                var beginCommand = "ALTER TABLESPACE " + sourceDbfFile + " BEGIN BACKUP";
+                var beginCommand = "ALTER TABLESPACE \"" + sourceDbfFile + "\" BEGIN BACKUP";
                 var retValue = ExecuteCommand(beginCommand, out error);
                 // Only a result of 0 counts as success here, since ExecuteCommand maps a missing
                 // row count to 0 and a failure to -1.
@@ -533,7 +536,7 @@ namespace TORLATIX.Data.ORACLE {
                     // An existing backup file at the same path is overwritten.
                     System.IO.File.Copy(System.IO.Path.Combine(originFolder, sourceDbfFile + ".dbf"), filePath, true);
 
-                    var endCommand = "ALTER TABLESPACE " + m_connectionInfo.UserName + " END BACKUP";
+                    var endCommand = "ALTER TABLESPACE \"" + m_connectionInfo.UserName + "\" END BACKUP";
                     retValue = ExecuteCommand(endCommand, out error);
                     if (retValue == 0) {
                         logger.WriteText(description);
@@ -548,6 +551,8 @@ namespace TORLATIX.Data.ORACLE {
                 return false;
             } catch (Exception ex) {
                 error = ex;
+                // A failed copy must not leave the tablespace in backup mode.
+                ExecuteCommand("ALTER TABLESPACE \"" + m_connectionInfo.UserName + "\" END BACKUP", out Exception endError);
                 if (logger != null) logger.WriteText(ex.Message);
                 Data.GenerateError(functionName, "CreateDatabase", (int)CoreLib.ERROR_CODES.FILEIO_ERROR, ex, new object[] { filePath });
                 return false;
@@ -692,9 +697,8 @@ namespace TORLATIX.Data.ORACLE {
                 sqlCommandFields = sqlCommandFields.Substring(0, sqlCommandFields.Length - 2);
                 sqlCommandValues = sqlCommandValues.Substring(0, sqlCommandValues.Length - 2);
 
-                // The table is qualified by schemaType. A null schema gives an empty quoted schema
-                // name.
-                insertCommand.CommandText = "INSERT INTO \"" + schemaType + "\".\"" + table + "\" (" + sqlCommandFields + ") VALUES (" + sqlCommandValues + ")";
+                // The table is qualified by schemaType when one is given.
+                insertCommand.CommandText = "INSERT INTO " + (string.IsNullOrEmpty(schemaType) ? "" : "\"" + schemaType + "\".") + "\"" + table + "\" (" + sqlCommandFields + ") VALUES (" + sqlCommandValues + ")";
                 OracleDataAdapter adapter = new OracleDataAdapter();
                 adapter.InsertCommand = insertCommand;
                 return insertCommand;
@@ -821,7 +825,7 @@ namespace TORLATIX.Data.ORACLE {
                 m_command = m_command.Replace("'[", "'{").Replace("]'", "}'");        // geometry in sqlHelper are referred to as [geometry] which leads to errors
                 selectCommand.CommandType = CommandType.Text;
                 selectCommand.CommandText = m_command;
-                m_dataReader = selectCommand.ExecuteReader();
+                m_dataReader = selectCommand.ExecuteReader(retValue ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                 return true;    // completed successfully
             } catch (Exception ex) {
                 error = ex;
@@ -831,7 +835,7 @@ namespace TORLATIX.Data.ORACLE {
                 // reading from an earlier query.
                 m_fieldCount = 0;
             } finally {
-                if (retValue)
+                if (retValue && m_dataReader == null)
                     m_connector.Close();
             }
             return false;
@@ -873,7 +877,7 @@ namespace TORLATIX.Data.ORACLE {
                 m_command = m_command.Replace("'[", "'{").Replace("]'", "}'");        // geometry in sqlHelper are referred to as [geometry] which leads to errors
                 selectCommand.CommandType = CommandType.Text;
                 selectCommand.CommandText = m_command;
-                m_dataReader = selectCommand.ExecuteReader();
+                m_dataReader = selectCommand.ExecuteReader(retValue ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                 m_fieldCount = m_dataReader.FieldCount;
 
                 // (4) Map the fields to the internally handled values
@@ -895,7 +899,7 @@ namespace TORLATIX.Data.ORACLE {
                 m_dataReader = null;
                 m_fieldCount = 0;
             } finally {
-                if (retValue) m_connector.Close();
+                if (retValue && m_dataReader == null) m_connector.Close();
             }
             return false;
         }

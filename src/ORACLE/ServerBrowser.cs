@@ -243,9 +243,9 @@ namespace TORLATIX.Data.ORACLE
                                           " FROM SYS.ALL_TAB_COLS WHERE (TABLE_NAME = :tableName) AND (OWNER = :ownerName) " +
                                           " ORDER BY COLUMN_ID";
                         cmd.Parameters.Add(new OracleParameter("tableName", table));
-                        // The table and owner names are bound exactly as given, with no
-                        // upper-casing, so they must match the stored catalog case.
-                        cmd.Parameters.Add(new OracleParameter("ownerName", db ?? string.Empty));
+                        // The table name is bound exactly as given, so it must match the stored
+                        // catalog case. The owner is upper-cased as Oracle stores unquoted names.
+                        cmd.Parameters.Add(new OracleParameter("ownerName", (db ?? string.Empty).ToUpperInvariant()));
                         cmd.CommandType = CommandType.Text;
                         if (connector.State != ConnectionState.Open)
                         {
@@ -318,7 +318,7 @@ namespace TORLATIX.Data.ORACLE
                         cmd.CommandText = "SELECT CONSTRAINT_NAME, TABLE_NAME, CONSTRAINT_TYPE " +
                                           " FROM SYS.ALL_CONSTRAINTS WHERE (TABLE_NAME = :tableName) AND (OWNER = :ownerName)";
                         cmd.Parameters.Add(new OracleParameter("tableName", table));
-                        cmd.Parameters.Add(new OracleParameter("ownerName", db ?? string.Empty));
+                        cmd.Parameters.Add(new OracleParameter("ownerName", (db ?? string.Empty).ToUpperInvariant()));
                         cmd.CommandType = CommandType.Text;
                         if (connector.State != ConnectionState.Open)
                         {

@@ -512,7 +512,10 @@ namespace TORLATIX.Data.SQLCE
                 {
                     m_connection.Open();
                 }
-                result = new SqlCeCommand(query, m_connection).ExecuteScalar();
+                using (SqlCeCommand command = new SqlCeCommand(query, m_connection))
+                {
+                    result = command.ExecuteScalar();
+                }
                 // A database NULL is returned as null, so it cannot be told apart from no row or
                 // an error; check error instead.
                 if (result == DBNull.Value)
@@ -545,7 +548,10 @@ namespace TORLATIX.Data.SQLCE
                 {
                     m_connection.Open();
                 }
-                result = new SqlCeCommand(command, m_connection).ExecuteNonQuery();
+                using (SqlCeCommand sqlCommand = new SqlCeCommand(command, m_connection))
+                {
+                    result = sqlCommand.ExecuteNonQuery();
+                }
                 // Statements that report -1 affected rows are returned as 0, so -1 means only an
                 // error.
                 if (result == -1)

@@ -67,7 +67,7 @@ namespace TORLATIX.Data.SQLCE
 
 				cmd.CommandType = CommandType.Text;
 				cmd.CommandText = m_command;
-				m_dataReader = cmd.ExecuteReader();
+				m_dataReader = cmd.ExecuteReader(justOpened ? CommandBehavior.CloseConnection : CommandBehavior.Default);
 				return true;
 			}
 			catch (Exception ex)
@@ -79,9 +79,9 @@ namespace TORLATIX.Data.SQLCE
 			}
 			finally
 			{
-				// A connection opened here is closed again in finally, right after ExecuteReader.
-				// The returned reader then depends on the connector keeping the connection usable.
-				if (justOpened)
+				// A connection opened here is closed with the reader, or here when the prepare
+				// fails.
+				if (justOpened && m_dataReader == null)
 				{
 					m_connector.Close();
 				}
@@ -124,7 +124,7 @@ namespace TORLATIX.Data.SQLCE
 
 				cmd.CommandType = CommandType.Text;
 				cmd.CommandText = m_command;
-				m_dataReader = cmd.ExecuteReader();
+				m_dataReader = cmd.ExecuteReader(justOpened ? CommandBehavior.CloseConnection : CommandBehavior.Default);
 				m_fieldCount = m_dataReader.FieldCount;
 				for (int i = 0; i < m_fieldCount; i++)
 				{
@@ -160,7 +160,7 @@ namespace TORLATIX.Data.SQLCE
 			}
 			finally
 			{
-				if (justOpened)
+				if (justOpened && m_dataReader == null)
 				{
 					m_connector.Close();
 				}

@@ -245,7 +245,7 @@ namespace TORLATIX.Data.SQLCE
                     // closed before the command text is reused.
                     dr.Close();
 
-                    cmd.CommandText = "SELECT INDEX_NAME As [name], [UNIQUE] AS [type] "
+                    cmd.CommandText = "SELECT DISTINCT INDEX_NAME As [name], [UNIQUE] AS [type] "
                                     + " FROM INFORMATION_SCHEMA.INDEXES "
                                     + " WHERE (TABLE_NAME = (@table) "
                                     + "AND (INDEX_NAME Like 'IX_%'))";
@@ -300,9 +300,11 @@ namespace TORLATIX.Data.SQLCE
                     cmd.CommandText = "SELECT * FROM " + table;
                     cmd.CommandType = CommandType.Text;
 
-                    // The connection is opened here without setting needClose, so the finally
-                    // block leaves it open after the read.
-                    connector.Open();
+                    if (connector.State != ConnectionState.Open)
+                    {
+                        connector.Open();
+                        needClose = true;
+                    }
 
                     dr = cmd.ExecuteReader();
                     while (dr.Read())
@@ -372,9 +374,11 @@ namespace TORLATIX.Data.SQLCE
                     }
                     cmd.CommandType = CommandType.Text;
 
-                    // As in BrowseVersion, the connection is opened without setting needClose and
-                    // so stays open afterwards.
-                    connector.Open();
+                    if (connector.State != ConnectionState.Open)
+                    {
+                        connector.Open();
+                        needClose = true;
+                    }
 
                     res = CoreLib.ToLong(cmd.ExecuteScalar(), 0L);
 

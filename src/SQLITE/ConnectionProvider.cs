@@ -469,8 +469,7 @@ namespace TORLATIX.Data.SQLITE
                 {
                     fileName += ".db3";
                 }
-                // Unlike the constructor, this string leaves out BinaryGuid=False.
-                m_connectionString = "Data Source=" + fileName + ";Version=3;UseUTF16Encoding=True;";
+                m_connectionString = "Data Source=" + fileName + ";Version=3;BinaryGuid=False;UseUTF16Encoding=True;";
                 if ((m_connectionInfo.Options ?? "").ToUpperInvariant().Contains(OPTION_READONLY))
                 {
                     //For read only operations (EE configastions, etc ..)
@@ -719,7 +718,10 @@ namespace TORLATIX.Data.SQLITE
                 {
                     m_connection.Open();
                 }
-                result = new SQLiteCommand(query, m_connection).ExecuteScalar();
+                using (SQLiteCommand command = new SQLiteCommand(query, m_connection))
+                {
+                    result = command.ExecuteScalar();
+                }
                 //DBNull is returned as null
                 if (result == DBNull.Value)
                 {
@@ -750,7 +752,10 @@ namespace TORLATIX.Data.SQLITE
                 {
                     m_connection.Open();
                 }
-                rowsAffected = new SQLiteCommand(command, m_connection).ExecuteNonQuery();
+                using (SQLiteCommand sqlCommand = new SQLiteCommand(command, m_connection))
+                {
+                    rowsAffected = sqlCommand.ExecuteNonQuery();
+                }
                 // A result of -1 from ExecuteNonQuery is reported as 0, because -1 is reserved
                 // here to mean failure.
                 if (rowsAffected == -1)

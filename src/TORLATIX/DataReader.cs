@@ -43,8 +43,8 @@ namespace TORLATIX
         /// <returns>TRUE or FALSE</returns>
         public override bool Prepare(string table, string selectSql, out Exception error)
         {
-          // Tracks whether this call opened the connection, so the finally block closes only a
-          // connection it opened itself.
+          // Tracks whether this call opened the connection. Such a connection is closed with the
+          // reader, or in the finally block when the prepare fails.
           bool connectLocaly = false;
           error = null;
           try
@@ -70,9 +70,8 @@ namespace TORLATIX
 
             command.CommandType = CommandType.Text;
             command.CommandText = m_command;
-            // The reader is created while the connection is open; if this call opened the
-            // connection, the finally block closes it again before the caller iterates.
-            m_dataReader = command.ExecuteReader();
+            // If this call opened the connection, closing the reader closes it again.
+            m_dataReader = command.ExecuteReader(connectLocaly ? CommandBehavior.CloseConnection : CommandBehavior.Default);
 
             return true;
           }
@@ -87,7 +86,7 @@ namespace TORLATIX
           }
           finally
           {
-            if (connectLocaly) { m_connector.Close(); }
+            if (connectLocaly && m_dataReader == null) { m_connector.Close(); }
           }
           return false;
         }
@@ -132,7 +131,7 @@ namespace TORLATIX
 
             command.CommandType = CommandType.Text;
             command.CommandText = m_command;
-            m_dataReader = command.ExecuteReader();
+            m_dataReader = command.ExecuteReader(connectLocaly ? CommandBehavior.CloseConnection : CommandBehavior.Default);
             m_fieldCount = m_dataReader.FieldCount;
 
             // -----------------
@@ -181,7 +180,7 @@ namespace TORLATIX
           }
           finally
           {
-            if (connectLocaly) { m_connector.Close(); }
+            if (connectLocaly && m_dataReader == null) { m_connector.Close(); }
           }
           return false;
         }

@@ -181,7 +181,7 @@ namespace TORLATIX
               {
                 name        = reader.GetString(1);
                 type        = reader.GetString(2).ToUpperInvariant();
-                if (type.StartsWith("NVARCHAR"))
+                if (type.StartsWith("NVARCHAR("))
                 { length = int.Parse(type.Substring(9,type.Length-9 -1)); }
                 else
                 { length = 0; }

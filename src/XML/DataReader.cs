@@ -39,8 +39,8 @@ namespace TORLATIX.Data.XML
 			error = null;
 			try
 			{
-				// A connection opened here is closed again in finally, so the reader is used only
-				// while the caller keeps its own connection open.
+				// A connection opened here is closed with the reader, or in finally when the
+				// prepare fails.
 				if (m_connector.Connection.State != ConnectionState.Open)
 				{
 					m_connector.Open();
@@ -59,7 +59,7 @@ namespace TORLATIX.Data.XML
 				command.CommandType = CommandType.Text;
 				command.CommandText = m_command;
 
-                m_dataReader = command.ExecuteReader();
+                m_dataReader = command.ExecuteReader(CloseAtEnd ? CommandBehavior.CloseConnection : CommandBehavior.Default);
 				return true;
 			}
 			catch (Exception x)
@@ -71,7 +71,7 @@ namespace TORLATIX.Data.XML
 			}
 			finally
 			{
-				if (CloseAtEnd)
+				if (CloseAtEnd && m_dataReader == null)
 					m_connector.Close();
 			}
 			return false;
@@ -110,7 +110,7 @@ namespace TORLATIX.Data.XML
 				command.CommandType = CommandType.Text;
 				command.CommandText = m_command;
 
-                m_dataReader = command.ExecuteReader();
+                m_dataReader = command.ExecuteReader(CloseAtEnd ? CommandBehavior.CloseConnection : CommandBehavior.Default);
 				m_fieldCount = m_dataReader.FieldCount;
 				string fieldName;
 				for (int iFieldIdx = 0; iFieldIdx < m_fieldCount; iFieldIdx++)
@@ -144,7 +144,7 @@ namespace TORLATIX.Data.XML
 			}
 			finally
 			{
-				if (CloseAtEnd)
+				if (CloseAtEnd && m_dataReader == null)
 					m_connector.Close();
 			}
 			return false;

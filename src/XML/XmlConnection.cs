@@ -125,11 +125,12 @@ namespace TORLATIX.Data.XML
                 return this.m_connectionString;
             }
 
-            // Setting the string later does not update DataSource or Database, which keep the
-            // values split in the constructor.
+            // The path is split into DataSource and Database as in the constructor.
             set
             {
                 this.m_connectionString = value;
+                this.m_dataSource = Path.GetDirectoryName(value);
+                this.m_database = Path.GetFileName(value);
             }
         }
 

@@ -88,7 +88,8 @@ namespace TORLATIX.Core
     }
 
     /// <summary>
-    /// Encrypts with AES under a key of its own; the IV leads the Base64 text.
+    /// Encrypts with AES under a key of its own, and decrypts what it wrote; the IV leads the
+    /// Base64 text.
     /// </summary>
     public class CryptoCoder
     {
@@ -101,6 +102,16 @@ namespace TORLATIX.Core
             {
                 byte[] data = Encoding.UTF8.GetBytes(plain);
                 return Convert.ToBase64String(aes.IV.Concat(encryptor.TransformFinalBlock(data, 0, data.Length)).ToArray());
+            }
+        }
+
+        public string DecryptString(string encrypted)
+        {
+            byte[] data = Convert.FromBase64String(encrypted);
+            using (Aes aes = Aes.Create())
+            using (ICryptoTransform decryptor = aes.CreateDecryptor(Key, data.Take(16).ToArray()))
+            {
+                return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 16, data.Length - 16));
             }
         }
     }

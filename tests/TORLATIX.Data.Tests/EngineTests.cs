@@ -75,6 +75,7 @@ namespace TORLATIX.Data.Tests
         {
             Assert.Contains("(HOST=db1)(PORT=1522)))", new DataConnector(DatabaseType.ORACLE, @"db1:1522\orcl.example", "", "u", "p").ToString());
             Assert.Contains("(SERVICE_NAME=orcl.example)", new DataConnector(DatabaseType.ORACLE, @"db1:1522\orcl.example", "", "u", "p").ToString());
+            Assert.Contains("User ID=u;Password=p;", new DataConnector(DatabaseType.ORACLE, @"db1\XE", "", "u", Data.CryptoLib.EncryptString("p"), false, true).ToString());
             using (var connector = new DataConnector(DatabaseType.ORACLE, @"db1\XE", "", "u", "p", false, false, "SYSDBA"))
             {
                 Assert.Contains("(HOST=db1)(PORT=1521)))", connector.ToString());
@@ -86,6 +87,8 @@ namespace TORLATIX.Data.Tests
                 connector.ChangeUserPassword("u2", "p2");
                 Assert.Contains("User ID=u2;Password=p2;", connector.ToString());
                 Assert.NotEqual("p2", connector.InformationEx.Password);
+                connector.ChangeDatabase("Other");
+                Assert.Contains("User Id=u2;Password=p2;", connector.ToString());
 
                 Assert.Equal(CheckStateType.CannotConnect, connector.TryConnect());
                 Assert.IsType<NotSupportedException>(connector.InformationEx.ServerError);
@@ -94,6 +97,7 @@ namespace TORLATIX.Data.Tests
                 var insert = connector.CreateInsertCommand("SITE", Mapping(), "APP");
                 Assert.Equal("INSERT INTO \"APP\".\"SITE\" (\"KEY\", \"NAME\") VALUES (:KEY, :NAME)", insert.CommandText);
                 Assert.Equal(50, insert.Parameters[1].Size);
+                Assert.StartsWith("INSERT INTO \"SITE\" (", connector.CreateInsertCommand("SITE", Mapping()).CommandText);
             }
         }
 
@@ -129,6 +133,7 @@ namespace TORLATIX.Data.Tests
             Assert.True(jet.Exists("Sites"));
             Assert.False(ace.Exists("Sites"));
             Assert.Equal("", jet.IdentifierDelimiterPrefix);
+            Assert.Equal(CheckStateType.Successful, new DataConnector(DatabaseType.ACC2003, m_folder, null).TryConnect());
             Assert.False(DataConnector.CreateDatabase(DatabaseType.ACC2007, m_folder, "New", null, null, null, out Exception error));
             Assert.IsType<NotSupportedException>(error);
         }

@@ -114,6 +114,14 @@ namespace TORLATIX.Data.Tests
                 Assert.Equal(ConnectionState.Open, connector.State);
                 Assert.Equal("Other.db3", connector.InformationEx.DatabaseName);
                 Assert.Empty(connector.BrowseTables());
+
+                var key = Guid.NewGuid();
+                Execute(connector, "CREATE TABLE T (K NVARCHAR(36))");
+                var insert = connector.CreateDbCommand();
+                insert.CommandText = "INSERT INTO T VALUES (@K)";
+                insert.Parameters.Add(new SQLiteParameter("@K", key));
+                insert.ExecuteNonQuery();
+                Assert.Equal(1L, connector.CountRecords("T", "K = '" + key + "'"));
             }
         }
 
@@ -156,7 +164,10 @@ namespace TORLATIX.Data.Tests
             {
                 Execute(connector, "CREATE TABLE SECTION (SEC_PK INTEGER PRIMARY KEY, SEC_Site_REF NVARCHAR(36) REFERENCES SITE(SITE_PK))");
                 Execute(connector, "CREATE UNIQUE INDEX IX_SECTION_SITE ON SECTION (SEC_Site_REF)");
-                Assert.Equal(new[] { "SECTION", "SITE" }, connector.BrowseTables().OrderBy(t => t));
+                Execute(connector, "CREATE TABLE NOTE (TEXT NVARCHAR)");
+                var note = connector.BrowseFields("NOTE").Single();
+                Assert.Equal(("TEXT", 0), (note.ItemName, note.ItemLength));
+                Assert.Equal(new[] { "NOTE", "SECTION", "SITE" }, connector.BrowseTables().OrderBy(t => t));
 
                 var fields = connector.BrowseFields("SITE");
                 Assert.Equal(new[] { "SITE_PK", "NAME", "DEPTH" }, fields.Select(f => f.ItemName));
@@ -217,6 +228,11 @@ namespace TORLATIX.Data.Tests
                 Assert.Equal(1, reader.Count());
                 Assert.False(reader.Prepare("NOWHERE", null, out error));
                 Assert.NotNull(error);
+
+                connector.Close();
+                Assert.True(reader.Prepare("SITE", "SELECT NAME FROM {0} ORDER BY NAME", out error));
+                Assert.True(reader.Read());
+                Assert.Equal("North", reader[0]);
             }
         }
 
@@ -238,6 +254,7 @@ namespace TORLATIX.Data.Tests
                 }
 
                 var some = new Dictionary<string, BaseReader.FieldProperty> { ["NAME"] = new BaseReader.FieldProperty { Name = "Name" } };
+                connector.Close();
                 using (BaseReader reader = connector.CreateReader())
                 {
                     Assert.True(reader.PrepareMapping("SITE", null, some, out Exception error));
