@@ -47,6 +47,7 @@ namespace TORLATIX.Data
         {
             switch (xtype)
             {
+                case 2:
                 case 3:
                 case 56: // INTEGER
                     return "INT";
@@ -73,7 +74,7 @@ namespace TORLATIX.Data
                     return "DATETIME";
 
                 case 104:
-                case 2: // BIT
+                case 11: // BIT
                     return "BIT";
 
                 default:

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Data;
+using System.Globalization;
 
 namespace TORLATIX.Data
 {
@@ -67,10 +68,10 @@ namespace TORLATIX.Data
                 {
                     BulkCommandText.Append("GO\n");
                 }
-                // Resets ExecText to the unfilled template so the same BulkSql can be filled again
-                // for the next row; the SQLCE branch skips this reset.
-                command.ExecText = new StringBuilder(command.CommandText.ToString());
             }
+            // Resets ExecText to the unfilled template so the same BulkSql can be filled again
+            // for the next row.
+            command.ExecText = new StringBuilder(command.CommandText.ToString());
         }
 
         /// <summary>
@@ -100,7 +101,7 @@ namespace TORLATIX.Data
             }
             else
             {
-                return value.ToString();
+                return value.Value.ToString(CultureInfo.InvariantCulture);
             }
         }
 
@@ -128,9 +129,9 @@ namespace TORLATIX.Data
             }
             else
             {
-                // The date text follows the current culture, so the literal depends on the
-                // machine's regional settings.
-                return "'" + value.ToString() + "'";
+                // The date is written in the sortable ISO 8601 form, whatever the machine's
+                // regional settings.
+                return "'" + value.Value.ToString("s", CultureInfo.InvariantCulture) + "'";
             }
         }
 

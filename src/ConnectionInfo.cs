@@ -47,8 +47,8 @@ namespace TORLATIX.Data
         }
 
         /// <summary>
-        /// Copy constructor; a non-empty database argument replaces the copied name. OraPassword
-        /// and the type text are not copied directly but follow from setting DatabaseType.
+        /// Copy constructor; a non-empty database argument replaces the copied name. The type
+        /// text is not copied directly but follows from setting DatabaseType.
         /// </summary>
         public ConnectionInfo(ConnectionInfo info, string database = null)
         {
@@ -66,6 +66,7 @@ namespace TORLATIX.Data
             }
             m_userName = info.m_userName;
             m_password = info.m_password;
+            m_oraPassword = info.m_oraPassword;
             m_security = info.m_security;
             m_encrypted = info.m_encrypted;
             m_options = info.m_options;
@@ -109,9 +110,8 @@ namespace TORLATIX.Data
 
         public override int GetHashCode()
         {
-            // The base hash is per instance, so two equal ConnectionInfo objects usually hash
-            // differently, and hashed collections will not treat them as the same key.
-            return base.GetHashCode();
+            // Built from the fields that Equals(object) compares, so equal objects hash alike.
+            return DatabaseType.GetHashCode() ^ (DataSource ?? "").GetHashCode() ^ (DatabaseName ?? "").GetHashCode();
         }
 
         public bool Equals(ConnectionInfo info)
@@ -260,7 +260,7 @@ namespace TORLATIX.Data
         /// <summary>
         /// Overload for displaying just this class contents and not the object type name
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             if (IntegratedSecurity == true)
             {

@@ -98,12 +98,11 @@ namespace TORLATIX.Data
 
             if (item2.ItemLength > 0)
             {
-                // A null ItemName or ItemType throws here.
-                return (item1.ItemName.ToUpperInvariant() == item2.ItemName.ToUpperInvariant() && item1.ItemType.ToUpperInvariant() == item2.ItemType.ToUpperInvariant() && item1.ItemLength == item2.ItemLength);
+                return (string.Equals(item1.ItemName, item2.ItemName, StringComparison.OrdinalIgnoreCase) && string.Equals(item1.ItemType, item2.ItemType, StringComparison.OrdinalIgnoreCase) && item1.ItemLength == item2.ItemLength);
             }
             else
             {
-                return (item1.ItemName.ToUpperInvariant() == item2.ItemName.ToUpperInvariant() && item1.ItemType.ToUpperInvariant() == item2.ItemType.ToUpperInvariant());
+                return (string.Equals(item1.ItemName, item2.ItemName, StringComparison.OrdinalIgnoreCase) && string.Equals(item1.ItemType, item2.ItemType, StringComparison.OrdinalIgnoreCase));
             }
         }
 
@@ -113,14 +112,12 @@ namespace TORLATIX.Data
             {
                 return 0;
             }
-            // These hashes are case-sensitive, while Equals ignores case, so items that Equals
-            // treats as equal can hash differently. Multiplying the hashes also makes any zero
-            // factor, such as length 0, give a hash of 0.
-            int hashItemName = item.ItemName == null ? 0 : item.ItemName.GetHashCode();
-            int hashItemType = item.ItemType == null ? 0 : item.ItemType.GetHashCode();
-            int hashItemLength = item.ItemLength.GetHashCode();
+            // Like Equals, the hash ignores case. The length is left out, because Equals does not
+            // always compare it.
+            int hashItemName = item.ItemName == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(item.ItemName);
+            int hashItemType = item.ItemType == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(item.ItemType);
 
-            return hashItemName * hashItemType * hashItemLength;
+            return hashItemName ^ hashItemType;
         }
     }
 }

@@ -153,9 +153,8 @@ namespace TORLATIX.Data
             if (dbType == DatabaseType.Unknown)
             {
                 // When the type is Unknown, a null database passes through Path.GetExtension as
-                // null, and the ToLower call then throws. Only the SQLCE branch below guards
-                // against an empty name.
-                if( Path.GetExtension(database).ToLower() == ".db3")
+                // null and stays Unknown.
+                if( Path.GetExtension(database)?.ToLower() == ".db3")
                 {
                     dbTyp = DatabaseType.SQLITE; // The default DB extension for SQLITE is: .db3
                 }
@@ -202,7 +201,7 @@ namespace TORLATIX.Data
             if (m_databaseType == DatabaseType.WEBSVC)
             {
                 // Web service connectors share the parent's provider object instead of wrapping it
-                // in EF. Disposing this child therefore disposes the parent's provider as well.
+                // in EF. Disposing this child leaves that provider to the parent.
                 m_provider = connector.m_provider;
             }
             else
@@ -260,25 +259,24 @@ namespace TORLATIX.Data
             // this field is set.
             m_connection = connection;
 
-            // The connection must be an EntityConnection; any other DbConnection makes this cast
-            // throw InvalidCastException. The engine is then read from the store connection it
-            // wraps.
-            var ec = (EntityConnection)(object)connection;
+            // For an EntityConnection the engine is read from the store connection it wraps, for
+            // any other DbConnection from the connection itself.
+            DbConnection store = (connection as EntityConnection)?.StoreConnection ?? connection;
             // Exact type equality is used, so a subclass of one of these connection types falls
             // through to Unknown.
-            if (ec.StoreConnection.GetType().Equals(typeof(SqlConnection)))
+            if (store.GetType().Equals(typeof(SqlConnection)))
             {
                 m_databaseType = DatabaseType.MSSQL;
             }
-            else if (ec.StoreConnection.GetType().Equals(typeof(OracleConnection)))
+            else if (store.GetType().Equals(typeof(OracleConnection)))
             {
                 m_databaseType = DatabaseType.ORACLE;
             }
-            else if (ec.StoreConnection.GetType().Equals(typeof(SqlCeConnection)))
+            else if (store.GetType().Equals(typeof(SqlCeConnection)))
             {
                 m_databaseType = DatabaseType.SQLCE;
             }
-            else if (ec.StoreConnection.GetType().Equals(typeof(SQLiteConnection)))
+            else if (store.GetType().Equals(typeof(SQLiteConnection)))
             {
                 m_databaseType = DatabaseType.SQLITE;
             }
@@ -293,9 +291,9 @@ namespace TORLATIX.Data
 
         public void Dispose()
         {
-            // Only the provider is disposed. A connection passed to the DbConnection constructor
-            // stays owned by the caller.
-            if (m_provider != null)
+            // Only the provider is disposed, and not one shared with the parent connector. A
+            // connection passed to the DbConnection constructor stays owned by the caller.
+            if (m_provider != null && (m_connector == null || m_provider != m_connector.m_provider))
             {
                 m_provider.Dispose();
             }

@@ -41,7 +41,11 @@ namespace TORLATIX.Data
             int indexClosePoints = wktstring.IndexOf("(", StringComparison.Ordinal);
             int indexOpenPoints = wktstring.IndexOf(")", StringComparison.Ordinal);
             // The text before the first "(" is the geometry tag, so "POINT ZM (1 2 3 4)" gives
-            // "POINT ZM". The input must contain "(", or Substring throws.
+            // "POINT ZM". A text without "(", such as "POINT EMPTY", returns null.
+            if (indexClosePoints < 0)
+            {
+                return null;
+            }
             string determinWkt = wktName.Substring(0, indexClosePoints).Trim();
             switch (determinWkt)
             {
@@ -202,7 +206,7 @@ namespace TORLATIX.Data
             var dec_x = string.IsNullOrWhiteSpace(x) ? 0M : decimal.Parse(x, CultureInfo.InvariantCulture);
             var dec_y = string.IsNullOrWhiteSpace(y) ? 0M : decimal.Parse(y, CultureInfo.InvariantCulture);
             var dec_z = string.IsNullOrWhiteSpace(z) ? 0M : decimal.Parse(z, CultureInfo.InvariantCulture);
-            var dec_m = string.IsNullOrWhiteSpace(m) ? 0M : decimal.Parse(m);
+            var dec_m = string.IsNullOrWhiteSpace(m) ? 0M : decimal.Parse(m, CultureInfo.InvariantCulture);
 
             return ToWKTPoint(dec_x, dec_y, dec_z, dec_m);
         }
@@ -893,10 +897,10 @@ namespace TORLATIX.Data
                 yield return
                     new WktPoint()
                     {
-                        X = points[i].HasValue ? points[i].Value.ToString(format) : "0",
-                        Y = points[i + 1].HasValue ? points[i + 1].Value.ToString(format) : "0",
-                        Z = points[i + 2].HasValue ? points[i + 2].Value.ToString(format) : "0",
-                        M = points[i + 3].HasValue ? points[i + 3].Value.ToString(format) : "0"
+                        X = points[i].HasValue ? points[i].Value.ToString(format, CultureInfo.InvariantCulture) : "0",
+                        Y = points[i + 1].HasValue ? points[i + 1].Value.ToString(format, CultureInfo.InvariantCulture) : "0",
+                        Z = points[i + 2].HasValue ? points[i + 2].Value.ToString(format, CultureInfo.InvariantCulture) : "0",
+                        M = points[i + 3].HasValue ? points[i + 3].Value.ToString(format, CultureInfo.InvariantCulture) : "0"
                     };
             }
         }
@@ -978,10 +982,10 @@ namespace TORLATIX.Data
                 yield return
                     new WktPoint()
                     {
-                        X = points[i].HasValue ? points[i].Value.ToString(format) : "0",
-                        Y = points[i + 1].HasValue ? points[i + 1].Value.ToString(format) : "0",
-                        Z = points[i + 2].HasValue ? points[i + 2].Value.ToString(format) : "0",
-                        M = points[i + 3].HasValue ? points[i + 3].Value.ToString(format) : "0"
+                        X = points[i].HasValue ? points[i].Value.ToString(format, CultureInfo.InvariantCulture) : "0",
+                        Y = points[i + 1].HasValue ? points[i + 1].Value.ToString(format, CultureInfo.InvariantCulture) : "0",
+                        Z = points[i + 2].HasValue ? points[i + 2].Value.ToString(format, CultureInfo.InvariantCulture) : "0",
+                        M = points[i + 3].HasValue ? points[i + 3].Value.ToString(format, CultureInfo.InvariantCulture) : "0"
                     };
             }
         }
@@ -1016,7 +1020,7 @@ namespace TORLATIX.Data
 
                     for (int i = 0; i < pointValues.Length; i++)
                     {
-                        if (pointValues.Length < i && string.IsNullOrWhiteSpace(pointValues[i]))
+                        if (string.IsNullOrWhiteSpace(pointValues[i]))
                         {
                             continue;
                         }
@@ -1033,6 +1037,9 @@ namespace TORLATIX.Data
                         }
                         posIndex++;
                     }
+                    // The next point starts at its own group of four slots, so a point with fewer
+                    // values leaves its Z and M slots empty.
+                    posIndex = (posIndex + 3) / 4 * 4;
                 }
 
                 // Slots that were never filled stay null and are later written as "0".

@@ -93,7 +93,7 @@ namespace TORLATIX.Data
                 return "";
             if (value is sbyte || value is byte || value is short || value is ushort || value is int || value is uint
                 || value is long || value is ulong || value is float || value is double || value is decimal)
-                return value.ToString();
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
 
             string text = value.ToString().Trim();
             double number;
@@ -135,11 +135,11 @@ namespace TORLATIX.Data
         /// <returns> The current object to enable method chaining. </returns>
         public SqlQuery _SELECT_(params string[] paramArray)
         {
-            // A repeated _SELECT_ continues the column list; the comma is skipped when TOP or
-            // DISTINCT was just written so no comma follows the keyword.
+            // A repeated _SELECT_ continues the column list; the comma is skipped when TOP,
+            // DISTINCT or a bare SELECT was just written so no comma follows the keyword.
             if (m_hasSelect == true)
             {
-                if (m_hasLimit == false)
+                if (m_hasLimit == false && !m_sql.TrimEnd().EndsWith("SELECT"))
                 {
                     m_sql = m_sql.TrimEnd(new char[] { ' ' });
                     m_sql = m_sql + ",";
@@ -174,11 +174,10 @@ namespace TORLATIX.Data
         /// <returns> The current object to enable method chaining. </returns>
         public SqlQuery _AGGREGATE_(string aggregate, string field, string alias = "")
         {
-            // Aggregates are always appended to an existing column list, so a comma is added
-            // unless a TOP or DISTINCT keyword immediately precedes.
-            m_sql = m_sql.TrimEnd(new char[] { ' ' });
-            if (m_hasLimit == false)
-            { m_sql = m_sql + ","; }
+            // A comma is added unless a TOP or DISTINCT keyword or a bare SELECT immediately
+            // precedes.
+            if (m_hasLimit == false && !m_sql.TrimEnd().EndsWith("SELECT"))
+            { m_sql = m_sql.TrimEnd(new char[] { ' ' }) + ","; }
 
             if (field == "*")
                 m_sql = m_sql + aggregate + "(*) ";
@@ -453,7 +452,7 @@ namespace TORLATIX.Data
 
         /// <summary> Return a string containing the source SQL statement. </summary>
         /// <returns> A string of the formatted SQL statement. </returns>
-        public string ToString()
+        public override string ToString()
         {
             return m_sql;
         }

@@ -157,7 +157,9 @@ namespace TORLATIX.Data.EF
                 catch (Exception exc)
                 {
                     // Any failure is rethrown as error 13, with the connection string as its
-                    // parameter.
+                    // parameter. The half-built connection is dropped, so the next access starts
+                    // again.
+                    m_connection = null;
                     throw Data.GenerateError("EF.ConnectionProvider", "Connection", 13, exc, m_connectionString);
                 }
                 return m_connection;

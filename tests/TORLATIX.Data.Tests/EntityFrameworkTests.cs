@@ -1,5 +1,6 @@
 using System;
 using System.Data.Entity.Core.EntityClient;
+using System.Data.SQLite;
 using System.IO;
 using TORLATIX.Data;
 using Xunit;
@@ -87,6 +88,7 @@ namespace TORLATIX.Data.Tests
             {
                 var connector = new DataConnector(child.Connection);
                 Assert.Equal(DatabaseType.SQLITE, connector.GetDatabaseType());
+                Assert.Equal(DatabaseType.SQLITE, new DataConnector(new SQLiteConnection()).GetDatabaseType());
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using TORLATIX.Core;
@@ -38,6 +39,7 @@ namespace TORLATIX.Data.Tests
             new ConnectionInfo(DatabaseType.SQLITE) { DataSource = "/data", DatabaseName = "Sites.db3" }.ToTextLines(lines);
             Assert.Equal(new[] { "SQLITE", "/data", ";", "Sites.db3", "3", ";", ";" }, lines);
 
+            Assert.Equal(@"MSSQL(): srv\XE\Sites: me", $"{Server()}");
             string dump = Server().Dump("\n");
             Assert.Contains("Database type      = MSSQL\n", dump);
             Assert.Contains("Service (SID)      = XE\n", dump);
@@ -110,6 +112,21 @@ namespace TORLATIX.Data.Tests
             Assert.True(Server().Equals((object)other));
             Assert.False(Server().Equals(other));
             Assert.True(Server() != new ConnectionInfo(Server(), "Other"));
+            Assert.Single(new HashSet<ConnectionInfo> { Server(), other });
+            Assert.Equal("secret", new ConnectionInfo(new ConnectionInfo(DatabaseType.ORACLE) { OraPassword = "secret" }).OraPassword);
+        }
+
+        [Fact]
+        public void BrowserItemsEqualWithoutRegardToCaseHashAlike()
+        {
+            var items = new HashSet<BrowserItem>(new BrowserItemComparer())
+            {
+                new BrowserItem(null, "NAME", "NVARCHAR", 50),
+                new BrowserItem(null, "name", "nvarchar"),
+                new BrowserItem(null, "Name"),
+                new BrowserItem(null, "NAME")
+            };
+            Assert.Equal(new[] { "NAME", "Name" }, items.Select(i => i.ItemName));
         }
     }
 
@@ -195,6 +212,8 @@ namespace TORLATIX.Data.Tests
             Assert.Equal("SELECT \"A\" FROM \"T\";", new SqlQuery(DatabaseType.ORACLE)._SELECT_("A")._TOP_("10")._FROM_("T").End().ToString());
             Assert.Equal("SELECT DISTINCT [A],MAX([T].[B]) AS [M] FROM [T];", new SqlQuery(DatabaseType.SQLITE)._SELECT_()._DISTINCT_()._SELECT_("A")._AGGREGATE_("MAX", "T.B", "M")._FROM_("T").End().ToString());
             Assert.Throws<ArgumentException>(() => new SqlQuery(DatabaseType.MSSQL)._SELECT_()._TOP_("ten"));
+            Assert.Equal("SELECT COUNT(*) FROM [T];", $"{new SqlQuery(DatabaseType.MSSQL)._SELECT_()._AGGREGATE_("COUNT", "*")._FROM_("T").End()}");
+            Assert.Equal("SELECT \"A\" FROM \"T\";", new SqlQuery(DatabaseType.ORACLE)._SELECT_()._TOP_("10")._SELECT_("A")._FROM_("T").End().ToString());
         }
 
         [Fact]
@@ -280,9 +299,37 @@ namespace TORLATIX.Data.Tests
                 Assert.Null(bulk.LastError);
             }
             var compact = new BulkCommand(DatabaseType.SQLCE, new DataConnector(DatabaseType.SQLCE, m_folder, "C"));
-            compact.Insert(new BulkInsert("SITE", Mapping()));
+            var row = new BulkInsert("SITE", Mapping());
+            row.SetValues("'North'", "1");
+            compact.Insert(row);
             Assert.IsType<NotSupportedException>(compact.LastError);
+            Assert.Equal(row.CommandText.ToString(), row.ExecText.ToString());
             Assert.Equal(1, compact.Execute());
+        }
+    }
+
+    public class CommaCultureTests
+    {
+        [Fact]
+        public void NumbersAndDatesAreWrittenInvariant()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var bulk = new BulkCommand(DatabaseType.MSSQL, null);
+                Assert.Equal("1.5", bulk.FormatNumeric(true, 1.5m));
+                Assert.Equal("'2024-01-02T03:04:05'", bulk.FormatDate(new DateTime(2024, 1, 2, 3, 4, 5)));
+                Assert.Equal("([D] = 2.5) ", new SqlQuery(DatabaseType.MSSQL)._CRITERIA_("D", "=", 2.5, "NUM").ToString());
+
+                Assert.Equal("5.5", ShapeWKTHelper.FromWktLineToPointWkt("LINESTRING ZM(1 2 3 4, 5.5 1 7 8)").Last().X);
+                Assert.Equal("1.12346", ShapeWKTHelper.FromWktPolygon("POLYGON ZM((0 0 1 0, 1.123456 2 1 0, 0 0 1 0))")[0].ElementAt(1).X);
+                Assert.Equal(1, ShapeWKTHelper.GetM(ShapeWKTHelper.ToWKTPoint("1", "2", "3", "1.5")));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }
