@@ -34,25 +34,24 @@ namespace TORLATIX.Data
                 return null;
             }
 
-            string wktName = wktstring;
             TGIS_Shape shape = null;
             // These hold the first "(" and the first ")" positions. The point cases parse only the
             // text between them.
-            int indexClosePoints = wktstring.IndexOf("(", StringComparison.Ordinal);
-            int indexOpenPoints = wktstring.IndexOf(")", StringComparison.Ordinal);
+            int indexOpenBracket = wktstring.IndexOf("(", StringComparison.Ordinal);
+            int indexCloseBracket = wktstring.IndexOf(")", StringComparison.Ordinal);
             // The text before the first "(" is the geometry tag, so "POINT ZM (1 2 3 4)" gives
             // "POINT ZM". A text without "(", such as "POINT EMPTY", returns null.
-            if (indexClosePoints < 0)
+            if (indexOpenBracket < 0)
             {
                 return null;
             }
-            string determinWkt = wktName.Substring(0, indexClosePoints).Trim();
-            switch (determinWkt)
+            string geometryTag = wktstring.Substring(0, indexOpenBracket).Trim();
+            switch (geometryTag)
             {
                 case POINT:
                     shape = new TGIS_ShapePoint(TGIS_DimensionType.XYZM);
                     shape.AddPart();
-                    wktstring = wktstring.Substring(indexClosePoints + 1, indexOpenPoints - indexClosePoints - 1);
+                    wktstring = wktstring.Substring(indexOpenBracket + 1, indexCloseBracket - indexOpenBracket - 1);
                     string[] coord = wktstring.Split(' ');
                     // A coordinate written with an exponent becomes 0 instead of being parsed.
                     // "POINT ZM(1 2 3E-5 4)" yields Z = 0.
@@ -79,7 +78,7 @@ namespace TORLATIX.Data
                 case "POINT Z":
                     shape = new TGIS_ShapePoint(TGIS_DimensionType.XYZM);
                     shape.AddPart();
-                    wktstring = wktstring.Substring(indexClosePoints + 1, indexOpenPoints - indexClosePoints - 1);
+                    wktstring = wktstring.Substring(indexOpenBracket + 1, indexCloseBracket - indexOpenBracket - 1);
                     string[] coord2 = wktstring.Split(' ');
 
                     if (wktstring.IndexOf("E") != -1)
@@ -105,7 +104,7 @@ namespace TORLATIX.Data
                 case "POINT":
                     shape = new TGIS_ShapePoint(TGIS_DimensionType.XYZM);
                     shape.AddPart();
-                    wktstring = wktstring.Substring(indexClosePoints + 1, indexOpenPoints - indexClosePoints - 1);
+                    wktstring = wktstring.Substring(indexOpenBracket + 1, indexCloseBracket - indexOpenBracket - 1);
                     string[] coord3 = wktstring.Split(' ');
 
                     if (wktstring.IndexOf("E") != -1)
@@ -594,7 +593,6 @@ namespace TORLATIX.Data
                 return null;
             }
 
-            var tmpstr = wkt;
             var idxpos = wkt.IndexOf("(", StringComparison.Ordinal);
 
             if (idxpos < 0)
@@ -632,7 +630,7 @@ namespace TORLATIX.Data
                 }
             }
 
-            tmpstr = type + "(" + string.Join(", ", pointsstr) + ")";
+            var tmpstr = type + "(" + string.Join(", ", pointsstr) + ")";
             // The cut at the first ")" drops the polygon's outer bracket, so it is added back.
             // "POLYGON ZM((1 2 3 4, 5 6 7 8))" becomes "POLYGON((1 2, 5 6))".
             if (type.StartsWith("POLYGON") && tmpstr[tmpstr.Length - 2] != ')')
@@ -640,8 +638,7 @@ namespace TORLATIX.Data
                 tmpstr = tmpstr + ")";
             }
 
-            wkt = tmpstr;
-            return wkt;
+            return tmpstr;
         }
 
         /// <summary>
@@ -650,16 +647,16 @@ namespace TORLATIX.Data
         /// </summary>
         private static string ExtractData(string wkt)
         {
-            int indexClosePoints = wkt.IndexOf("(", StringComparison.Ordinal);
-            int indexOpenPoints = wkt.IndexOf(")", StringComparison.Ordinal);
+            int indexOpenBracket = wkt.IndexOf("(", StringComparison.Ordinal);
+            int indexCloseBracket = wkt.IndexOf(")", StringComparison.Ordinal);
 
-            if (indexOpenPoints == -1)
+            if (indexCloseBracket == -1)
             {
-                wkt = wkt.Substring(indexClosePoints + 1);
+                wkt = wkt.Substring(indexOpenBracket + 1);
             }
             else
             {
-                wkt = wkt.Substring(indexClosePoints + 1, indexOpenPoints - indexClosePoints - 1);
+                wkt = wkt.Substring(indexOpenBracket + 1, indexCloseBracket - indexOpenBracket - 1);
             }
 
             return wkt;

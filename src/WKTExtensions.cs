@@ -59,21 +59,19 @@ namespace TORLATIX.Data
             // to the first is included without repeating the first point.
             for (int i = 0, j = points.Length - 1; i < points.Length; j = i++)
             {
-                var temp1 = points[i];
-                double tmpX = temp1.X - offset.X;
-                double tmpY = temp1.Y - offset.Y;
+                double xi = points[i].X - offset.X;
+                double yi = points[i].Y - offset.Y;
 
-                var temp2 = points[j];
-                double tmpX1 = temp2.X - offset.X;
-                double tmpY1 = temp2.Y - offset.Y;
+                double xj = points[j].X - offset.X;
+                double yj = points[j].Y - offset.Y;
 
                 // Twice the signed area of the triangle formed by the offset origin and this edge;
                 // for the unit square (0,0),(1,0),(1,1),(0,1) the terms sum to -2 and the centre
                 // comes out at (0.5, 0.5).
-                double f = tmpX * tmpY1 - tmpX1 * tmpY;
+                double f = xi * yj - xj * yi;
                 accumulatedArea += f;
-                centerX += (tmpX + tmpX1) * f;
-                centerY += (tmpY + tmpY1) * f;
+                centerX += (xi + xj) * f;
+                centerY += (yi + yj) * f;
             }
 
             WKTCoord center;
