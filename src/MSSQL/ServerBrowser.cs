@@ -249,7 +249,7 @@ ORDER BY T0.[colorder]";
                     {
                         fldName = reader.GetString(0);
                         // xtype is a tinyint, so it is read as a byte.
-                        fldType = MapXTypeToDType(int.Parse(reader.GetByte(1).ToString() ?? ""));
+                        fldType = MapXTypeToDType(reader.GetByte(1));
                         if (fldType == "NVARCHAR")
                         {
                             // syscolumns stores the length in bytes and NVARCHAR uses two bytes

@@ -72,9 +72,6 @@ namespace TORLATIX.Data.OLEDB
                         // After the loop, Path holds the last file's directory, so an error
                         // message reports that folder rather than the starting one.
                         Path = System.IO.Path.GetDirectoryName(File);
-                        FileInfo FI = new FileInfo(File);
-                        DateTime Date = FI.CreationTime;
-                        string DirName = System.IO.Path.GetDirectoryName(File);
                         Result.Add(new AdvancedItem(new string[] { Path + "\\" + FileName }, FileName, 0, null, null));
                     }
                 }
@@ -91,7 +88,7 @@ namespace TORLATIX.Data.OLEDB
         {
             List<string> Result = new List<string>();
 
-            string PairName;
+            string TableName;
             OleDbDataReader Reader = null;
             bool Opened = false;
             if (connector != null)
@@ -113,8 +110,8 @@ namespace TORLATIX.Data.OLEDB
                     Reader = Command.ExecuteReader();
                     while (Reader.Read())
                     {
-                        PairName = (string)Reader.GetString(0);
-                        Result.Add(PairName);
+                        TableName = Reader.GetString(0);
+                        Result.Add(TableName);
                     }
                 }
                 catch (Exception Exc)
@@ -152,16 +149,15 @@ namespace TORLATIX.Data.OLEDB
                     Opened = true;
                 }
 
-                DataRow[] Temp;
+                DataRow[] Rows;
                 DataTable DataTable;
 
-                Temp = null;
                 DataTable = connector.Connection.GetSchema("Columns");
                 // Quotes are doubled because DataTable.Select uses its own expression syntax with
                 // single-quoted strings. A null table name gives TABLE_NAME = '', which matches no
                 // rows.
-                Temp = DataTable.Select("TABLE_NAME = '" + table?.Replace("'", "''") + "'", "ORDINAL_POSITION");
-                foreach (DataRow DR in Temp)
+                Rows = DataTable.Select("TABLE_NAME = '" + table?.Replace("'", "''") + "'", "ORDINAL_POSITION");
+                foreach (DataRow DR in Rows)
                 {
                     TheFieldName = DR["COLUMN_NAME"]?.ToString() ?? "";
                     // A missing DATA_TYPE turns into an empty string, so int.Parse throws and the
@@ -205,15 +201,14 @@ namespace TORLATIX.Data.OLEDB
                     Opened = true;
                 }
 
-                DataRow[] Temp;
+                DataRow[] Rows;
                 DataTable DataTable;
 
-                Temp = null;
                 DataTable = connector.Connection.GetSchema("Indexes");
                 // The Indexes schema returns one row per indexed column, so a field can appear
                 // more than once if it is part of several indexes.
-                Temp = DataTable.Select("TABLE_NAME = '" + table?.Replace("'", "''") + "'", "ORDINAL_POSITION");
-                foreach (DataRow DR in Temp)
+                Rows = DataTable.Select("TABLE_NAME = '" + table?.Replace("'", "''") + "'", "ORDINAL_POSITION");
+                foreach (DataRow DR in Rows)
                 {
                     TheFieldName = DR["COLUMN_NAME"]?.ToString() ?? "";
                     FieldOrdinal = int.Parse(DR["ORDINAL_POSITION"]?.ToString() ?? "");

@@ -78,9 +78,6 @@ namespace TORLATIX.Data.SQLCE
                     {
                         name = Path.GetFileName(file);
                         basedir = Path.GetDirectoryName(file);
-                        FileInfo finfo = new FileInfo(file);
-                        var dat = finfo.CreationTime; //not used
-                        var dir = Path.GetDirectoryName(file);
                         // The item's value is the full path, built with a backslash separator; the
                         // display text is the bare file name.
                         res.Add(new AdvancedItem(new string[] {basedir + "\\" + name}, name));

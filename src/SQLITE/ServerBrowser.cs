@@ -83,10 +83,6 @@ namespace TORLATIX
                 // Path is overwritten with each file's directory, so the error text below reports
                 // the last folder reached rather than the root.
                 path = Path.GetDirectoryName(p);
-                FileInfo fi = new FileInfo(p);
-                DateTime dt = fi.CreationTime;
-
-                string uri = Path.GetDirectoryName(p);
                 // The key is the full file path, rebuilt with a backslash separator, and the
                 // display text is the bare file name.
                 result.Add(new Core.AdvancedItem(new string[] { path + "\\" + name }, name));
@@ -108,7 +104,7 @@ namespace TORLATIX
         /// <returns>List of table Names in the DataBase</returns>
         public override List<string> BrowseTables(DataConnector connector)
         {
-          List<string> result = new List<string>(); ;
+          List<string> result = new List<string>();
           string name;
           SQLiteDataReader reader = null;
           bool cleanup = false;
@@ -116,7 +112,7 @@ namespace TORLATIX
           {
             try
             {
-              SQLiteCommand command = (SQLiteCommand)((SQLiteConnection)connector.Connection).CreateCommand();
+              SQLiteCommand command = ((SQLiteConnection)connector.Connection).CreateCommand();
               // Only user and internal tables whose type is 'table' are returned; views are left
               // out.
               command.CommandText = @"SELECT name FROM sqlite_master WHERE (type = 'table')";
@@ -157,7 +153,7 @@ namespace TORLATIX
         /// <returns></returns>
         public override List<BrowserItem> BrowseFields(DataConnector connector, string table)
         {
-          List<BrowserItem> result = new List<BrowserItem>(); ;
+          List<BrowserItem> result = new List<BrowserItem>();
           string name, type;
           int length, position;
           SQLiteDataReader reader = null;
@@ -166,7 +162,7 @@ namespace TORLATIX
           {
             try
             {
-              SQLiteCommand command = (SQLiteCommand)((SQLiteConnection)connector.Connection).CreateCommand();
+              SQLiteCommand command = ((SQLiteConnection)connector.Connection).CreateCommand();
               // The table_info columns are read as 0 cid, 1 name and 2 declared type.
               command.CommandText = "PRAGMA table_info(\"" + table.Replace("\"", "\"\"") + "\")";
               command.CommandType = CommandType.Text;
@@ -210,7 +206,7 @@ namespace TORLATIX
         /// <returns>List of Consraints and iniformation about it.</returns>
         public override List<BrowserItem> BrowseConstraints(DataConnector connector, string table)
         {
-          List<BrowserItem> result = new List<BrowserItem>(); ;
+          List<BrowserItem> result = new List<BrowserItem>();
           string name, type;
           int position, indent = 0;
           SQLiteDataReader reader = null;
@@ -220,7 +216,7 @@ namespace TORLATIX
             try
             {
               string quotedTable = "\"" + table.Replace("\"", "\"\"") + "\"";
-              SQLiteCommand command = (SQLiteCommand)((SQLiteConnection)connector.Connection).CreateCommand();
+              SQLiteCommand command = ((SQLiteConnection)connector.Connection).CreateCommand();
               command.CommandText = "PRAGMA table_info(" + quotedTable + ")";
               command.CommandType = CommandType.Text;
               if (connector.State != ConnectionState.Open)
@@ -306,7 +302,7 @@ namespace TORLATIX
         /// <returns>List of data in version table</returns>
         public override List<BrowserItem> BrowseVersion(DataConnector connector, string table)
         {
-          List<BrowserItem> result = new List<BrowserItem>(); ;
+          List<BrowserItem> result = new List<BrowserItem>();
           string asString;
           Guid? key;
           string name;
@@ -322,7 +318,7 @@ namespace TORLATIX
           {
             try
             {
-              SQLiteCommand command = (SQLiteCommand)((SQLiteConnection)connector.Connection).CreateCommand();
+              SQLiteCommand command = ((SQLiteConnection)connector.Connection).CreateCommand();
               command.CommandText = @"SELECT * FROM [" + table + "]";
               command.CommandType = CommandType.Text;
               // The connection is opened without checking its state, and cleanup stays false, so
@@ -396,7 +392,7 @@ namespace TORLATIX
           {
             try
             {
-              SQLiteCommand command = (SQLiteCommand)((SQLiteConnection)connector.Connection).CreateCommand();
+              SQLiteCommand command = ((SQLiteConnection)connector.Connection).CreateCommand();
               command.CommandText = "SELECT COUNT(*) FROM \"" + table.Replace("\"", "\"\"") + "\"";
               if (!string.IsNullOrEmpty(selectSql))
               { command.CommandText = command.CommandText + " WHERE (" + selectSql + ")"; }

@@ -41,21 +41,17 @@ namespace TORLATIX.Data.XML
                 {
                     // Only the top folder is scanned here, while BrowseDatabasesAI passes true to
                     // the same helper.
-                    foreach (string fileIdx in CoreLib.GetFiles(dataFolder, fileExtension, false))
+                    foreach (string filePath in CoreLib.GetFiles(dataFolder, fileExtension, false))
                     {
-                        //DataFolder
-                        string fileName = Path.GetFileName(fileIdx);
-                        FileInfo fileInfo = new FileInfo(fileIdx);
-                        DateTime fileDate;
-
                         //Database File
-                        fileName = Path.GetFileName(fileIdx);
+                        string fileName = Path.GetFileName(filePath);
+                        FileInfo fileInfo = new FileInfo(filePath);
                         // The creation time, not the last write time, is reported as the database
                         // date.
-                        fileDate = fileInfo.CreationTime;
+                        DateTime fileDate = fileInfo.CreationTime;
 
                         //DataSource
-                        string dataSource = Path.GetDirectoryName(fileIdx);
+                        string dataSource = Path.GetDirectoryName(filePath);
 
                         // The data source is the file's own folder, which can differ from
                         // dataFolder when the helper returns nested paths.
@@ -93,24 +89,15 @@ namespace TORLATIX.Data.XML
                 try
                 {
                     // The recursive flag is true here, so XML files in subfolders are listed too.
-                    foreach (string fileIdx in CoreLib.GetFiles(dataFolder, fileExtension, true))
+                    foreach (string filePath in CoreLib.GetFiles(dataFolder, fileExtension, true))
                     {
-                        //DataFolder
-                        string fileName = Path.GetFileName(fileIdx);
-                        string fileFloder = Path.GetDirectoryName(fileIdx);
-
-                        FileInfo fileInfo = new FileInfo(fileIdx);
-                        DateTime fileDate = fileInfo.CreationTime;
-
                         //Database File
-                        fileName = Path.GetFileName(fileIdx);
-
-                        //DataSource
-                        string dataSource = Path.GetDirectoryName(fileIdx);
+                        string fileName = Path.GetFileName(filePath);
+                        string fileFolder = Path.GetDirectoryName(filePath);
 
                         // The path is rebuilt with a backslash separator; for example, folder
                         // C:\data and file a.xml give C:\data\a.xml.
-                        databases.Add(new AdvancedItem(new string[] { $"{fileFloder}\\{fileName}" }, fileName));
+                        databases.Add(new AdvancedItem(new string[] { $"{fileFolder}\\{fileName}" }, fileName));
                     }
                 }
                 catch (Exception ex)
@@ -146,9 +133,9 @@ namespace TORLATIX.Data.XML
                     // with file size and nothing is cached between calls.
                     ds.ReadXml(Path.Combine(connector.InformationEx.ServerOrPath, connector.InformationEx.DatabaseName));
 
-                    foreach (DataTable tableIdx in ds.Tables)
+                    foreach (DataTable dataTable in ds.Tables)
                     {
-                        tables.Add(tableIdx.TableName);
+                        tables.Add(dataTable.TableName);
                     }
                 }
                 catch (Exception ex)
@@ -190,10 +177,10 @@ namespace TORLATIX.Data.XML
 
                     // An unknown table name makes the indexer return null, and the loop then
                     // throws; that error is reported as an "$ERROR: " item.
-                    foreach (DataColumn fieldIdx in ds.Tables[table].Columns)
+                    foreach (DataColumn column in ds.Tables[table].Columns)
                     {
                         // MaxLength is -1 for columns that have no length limit.
-                        fields.Add(new BrowserItem(null, fieldIdx.ColumnName, fieldIdx.DataType.ToString(), fieldIdx.MaxLength, null, null, fieldIdx.Ordinal));
+                        fields.Add(new BrowserItem(null, column.ColumnName, column.DataType.ToString(), column.MaxLength, null, null, column.Ordinal));
                     }
                 }
                 catch (Exception ex)
@@ -231,9 +218,9 @@ namespace TORLATIX.Data.XML
                     DataSet ds = new DataSet();
                     ds.ReadXml(Path.Combine(connector.InformationEx.ServerOrPath, connector.InformationEx.DatabaseName));
 
-                    foreach (Constraint constraintIdx in ds.Tables[table].Constraints)
+                    foreach (Constraint constraint in ds.Tables[table].Constraints)
                     {
-                        constraints.Add(new BrowserItem(null, constraintIdx.ConstraintName));
+                        constraints.Add(new BrowserItem(null, constraint.ConstraintName));
                     }
                 }
                 catch (Exception ex)
