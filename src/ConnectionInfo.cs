@@ -116,7 +116,7 @@ namespace TORLATIX.Data
 
         public bool Equals(ConnectionInfo info)
         {
-            if (info == (ConnectionInfo)null)
+            if (info == null)
             {
                 return false;
             }
@@ -278,7 +278,7 @@ namespace TORLATIX.Data
         /// </summary>
         public static bool IsValid(ConnectionInfo info)
         {
-            if (info == (ConnectionInfo)null)
+            if (info == null)
             {
                 return false;
             }

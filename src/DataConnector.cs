@@ -112,7 +112,7 @@ namespace TORLATIX.Data
                 }
                 if (string.IsNullOrEmpty(options))
                 {
-                    m_provider = new SQLITE.ConnectionProvider(dataSource, database, userName, password, integratedSecurity, isEncrypted, (string)null);
+                    m_provider = new SQLITE.ConnectionProvider(dataSource, database, userName, password, integratedSecurity, isEncrypted, null);
                 }
                 else
                 {
@@ -972,12 +972,12 @@ namespace TORLATIX.Data
             DbDataAdapter dataAdapter = null;
             switch (m_databaseType)
             {
-                case DatabaseType.SQLCE: dataAdapter = new SqlCeDataAdapter((SqlCeCommand)(object)selectCommand); break;
-                case DatabaseType.MSSQL: dataAdapter = new SqlDataAdapter((SqlCommand)(object)selectCommand); break;
-                case DatabaseType.ORACLE: dataAdapter = new OracleDataAdapter((OracleCommand)(object)selectCommand); break;
-                case DatabaseType.SQLITE: dataAdapter = new SQLiteDataAdapter((SQLiteCommand)(object)selectCommand); break;
-                case DatabaseType.ACC2003: dataAdapter = new OleDbDataAdapter((OleDbCommand)(object)selectCommand); break;
-                case DatabaseType.ACC2007: dataAdapter = new OleDbDataAdapter((OleDbCommand)(object)selectCommand); break;
+                case DatabaseType.SQLCE: dataAdapter = new SqlCeDataAdapter((SqlCeCommand)selectCommand); break;
+                case DatabaseType.MSSQL: dataAdapter = new SqlDataAdapter((SqlCommand)selectCommand); break;
+                case DatabaseType.ORACLE: dataAdapter = new OracleDataAdapter((OracleCommand)selectCommand); break;
+                case DatabaseType.SQLITE: dataAdapter = new SQLiteDataAdapter((SQLiteCommand)selectCommand); break;
+                case DatabaseType.ACC2003: dataAdapter = new OleDbDataAdapter((OleDbCommand)selectCommand); break;
+                case DatabaseType.ACC2007: dataAdapter = new OleDbDataAdapter((OleDbCommand)selectCommand); break;
             }
             return dataAdapter;
         }
@@ -990,12 +990,12 @@ namespace TORLATIX.Data
             DbCommandBuilder commandBuilder = null;
             switch (m_databaseType)
             {
-                case DatabaseType.SQLCE: commandBuilder = new SqlCeCommandBuilder((SqlCeDataAdapter)(object)dataAdapter); break;
-                case DatabaseType.MSSQL: commandBuilder = new SqlCommandBuilder((SqlDataAdapter)(object)dataAdapter); break;
-                case DatabaseType.ORACLE: commandBuilder = new OracleCommandBuilder((OracleDataAdapter)(object)dataAdapter); break;
-                case DatabaseType.SQLITE: commandBuilder = new SQLiteCommandBuilder((SQLiteDataAdapter)(object)dataAdapter); break;
-                case DatabaseType.ACC2003: commandBuilder = new OleDbCommandBuilder((OleDbDataAdapter)(object)dataAdapter); break;
-                case DatabaseType.ACC2007: commandBuilder = new OleDbCommandBuilder((OleDbDataAdapter)(object)dataAdapter); break;
+                case DatabaseType.SQLCE: commandBuilder = new SqlCeCommandBuilder((SqlCeDataAdapter)dataAdapter); break;
+                case DatabaseType.MSSQL: commandBuilder = new SqlCommandBuilder((SqlDataAdapter)dataAdapter); break;
+                case DatabaseType.ORACLE: commandBuilder = new OracleCommandBuilder((OracleDataAdapter)dataAdapter); break;
+                case DatabaseType.SQLITE: commandBuilder = new SQLiteCommandBuilder((SQLiteDataAdapter)dataAdapter); break;
+                case DatabaseType.ACC2003: commandBuilder = new OleDbCommandBuilder((OleDbDataAdapter)dataAdapter); break;
+                case DatabaseType.ACC2007: commandBuilder = new OleDbCommandBuilder((OleDbDataAdapter)dataAdapter); break;
             }
             return commandBuilder;
         }

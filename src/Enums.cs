@@ -85,7 +85,7 @@ namespace TORLATIX.Data
     }
     ///-------------------------------------------------------
     /// <summary>
-    /// Fehlernummern für Data.GenerateError (XML)
+    /// Fehlernummern für Data.GenerateError (ConnectionProvider)
     /// </summary>
     ///-------------------------------------------------------
     public static class DataErrors

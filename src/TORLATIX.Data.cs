@@ -268,9 +268,8 @@ namespace TORLATIX.Data
                 var index = m_fields[fieldName.ToUpperInvariant()].Index;
                 if (index >= 0 && index < m_fieldCount)
                 {
-                    // A null reference from unrelated nullable code? No: DBNull is replaced by
-                    // null before the Guid conversion, so ToGuid receives null for an empty
-                    // column.
+                    // DBNull is replaced by null before the Guid conversion, so ToGuid receives
+                    // null for an empty column.
                     result = m_dataReader.GetValue(index);
                     if (result == DBNull.Value)
                     {

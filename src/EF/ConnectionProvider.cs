@@ -160,7 +160,7 @@ namespace TORLATIX.Data.EF
                     // parameter. The half-built connection is dropped, so the next access starts
                     // again.
                     m_connection = null;
-                    throw Data.GenerateError("EF.ConnectionProvider", "Connection", 13, exc, m_connectionString);
+                    throw Data.GenerateError("EF.ConnectionProvider", "Connection", DataErrors.CannotCreateConnection, exc, m_connectionString);
                 }
                 return m_connection;
             }

@@ -84,7 +84,7 @@ namespace TORLATIX.Data.MSSQL
 			}
 			catch (Exception E)
 			{
-			  throw Data.GenerateError("MSSQL.ConnectionProvider", "Connection", 13, E, HidePassword(m_connectionString));
+			  throw Data.GenerateError("MSSQL.ConnectionProvider", "Connection", DataErrors.CannotCreateConnection, E, HidePassword(m_connectionString));
 			}
 			return m_connection;
 		  }
@@ -314,8 +314,8 @@ namespace TORLATIX.Data.MSSQL
 
     public static bool CreateDatabase(string dataSource, string databaseName, string onFolder, string userName, string password, out Exception error)
     {
-      string functioname = Data.AssemblyInfo[0] + ".MSSQL.ConnectionProvider";
-      Logging.FunctionEntry(functioname, nameof(CreateDatabase));
+      string className = Data.AssemblyInfo[0] + ".MSSQL.ConnectionProvider";
+      Logging.FunctionEntry(className, nameof(CreateDatabase));
       error = null;
 
       string sql = "CREATE DATABASE [" + QuoteName(databaseName) + "]";
@@ -348,7 +348,7 @@ namespace TORLATIX.Data.MSSQL
       catch (Exception E)
       {
         error = E;
-        Data.GenerateError(functioname, nameof(CreateDatabase), 8, E, sql);
+        Data.GenerateError(className, nameof(CreateDatabase), DataErrors.CannotCreateDatabase, E, sql);
       }
       finally
       {
@@ -358,15 +358,15 @@ namespace TORLATIX.Data.MSSQL
             connection.Close();
           connection.Dispose();
         }
-        Logging.FunctionExit(functioname, nameof(CreateDatabase));
+        Logging.FunctionExit(className, nameof(CreateDatabase));
       }
       return false;
     }
 
     public static bool DropDatabase(string dataSource, string databaseName, string userName, string password, out Exception error)
     {
-      var functioname = Data.AssemblyInfo[0] + ".MSSQL.ConnectionProvider";
-      Logging.FunctionEntry(functioname, nameof(DropDatabase));
+      var className = Data.AssemblyInfo[0] + ".MSSQL.ConnectionProvider";
+      Logging.FunctionEntry(className, nameof(DropDatabase));
       error = null;
 
       string sqlDataFileName = "SELECT physical_name FROM sys.master_files where name = @name";
@@ -406,21 +406,21 @@ namespace TORLATIX.Data.MSSQL
       catch (Exception E)
       {
         error = E;
-        Data.GenerateError(functioname, nameof(DropDatabase), 8, E, sqlOffline + "/"+sqlDrop);
+        Data.GenerateError(className, nameof(DropDatabase), DataErrors.CannotCreateDatabase, E, sqlOffline + "/"+sqlDrop);
       }
       finally
       {
         if(connection!=null)
           connection.Close();
-        Logging.FunctionExit(functioname, nameof(DropDatabase));
+        Logging.FunctionExit(className, nameof(DropDatabase));
       }
       return false;
     }
 
     public static bool RenameDatabase(string dataSource, string oldName, string newName, string userName, string password, out Exception error)
     {
-      var functioname = Data.AssemblyInfo[0] + ".MSSQL.ConnectionProvider";
-      Logging.FunctionEntry(functioname, nameof(RenameDatabase));
+      var className = Data.AssemblyInfo[0] + ".MSSQL.ConnectionProvider";
+      Logging.FunctionEntry(className, nameof(RenameDatabase));
       error = null;
 
       string sqlFileName = "SELECT [filename] FROM master.sys.sysdatabases WHERE [name] = '%OLDNAME%'";
@@ -492,13 +492,13 @@ namespace TORLATIX.Data.MSSQL
           {
           }
         }
-        Data.GenerateError(functioname, nameof(RenameDatabase), 8, E, sqlRenameNDDetach);
+        Data.GenerateError(className, nameof(RenameDatabase), DataErrors.CannotCreateDatabase, E, sqlRenameNDDetach);
       }
       finally
       {
         if(connection!=null)
           connection.Close();
-        Logging.FunctionExit(functioname, nameof(RenameDatabase));
+        Logging.FunctionExit(className, nameof(RenameDatabase));
       }
       return false;
     }
@@ -554,8 +554,8 @@ namespace TORLATIX.Data.MSSQL
 
     public override bool BackupTo(string filePath, string description, out Exception error)
     {
-      var functioname = Data.AssemblyInfo[0] + ".MSSQL.ConnectionProvider";
-      Logging.FunctionEntry(functioname, nameof(BackupTo));
+      var className = Data.AssemblyInfo[0] + ".MSSQL.ConnectionProvider";
+      Logging.FunctionEntry(className, nameof(BackupTo));
       error = null;
 
       string databaseName = m_connectionInfo.DatabaseName;
@@ -572,11 +572,11 @@ namespace TORLATIX.Data.MSSQL
       catch (Exception E)
       {
         error = E;
-        Data.GenerateError(functioname, nameof(BackupTo), 12, E, sql);
+        Data.GenerateError(className, nameof(BackupTo), 12, E, sql);
       }
       finally
       {
-        Logging.FunctionExit(functioname, nameof(BackupTo));
+        Logging.FunctionExit(className, nameof(BackupTo));
       }
       return false;
     }
@@ -788,8 +788,6 @@ namespace TORLATIX.Data.MSSQL
         fields = fields.Substring(0, fields.Length - 2);
         values = values.Substring(0, values.Length - 2);
         command.CommandText = "INSERT INTO [" + table + "] (" + fields + ") VALUES (" + values + ")";
-        var mda = new SqlDataAdapter();
-        mda.InsertCommand = command;
         return command;
       }
       else
@@ -866,8 +864,6 @@ namespace TORLATIX.Data.MSSQL
         {
           command.CommandText += " WHERE (" + where + ")";
         }
-        var mda = new SqlDataAdapter();
-        mda.InsertCommand = command;
         return command;
       }
       else

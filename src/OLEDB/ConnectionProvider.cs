@@ -116,7 +116,7 @@ namespace TORLATIX.Data.OLEDB
                 catch (Exception exc)
                 {
                     // rethrow with message
-                    throw Data.GenerateError("OLEDB.ConnectionProvider", "Connection", 13, exc, m_connectionString);
+                    throw Data.GenerateError("OLEDB.ConnectionProvider", "Connection", DataErrors.CannotCreateConnection, exc, m_connectionString);
                 }
                 return m_connection;
             }
@@ -241,8 +241,8 @@ namespace TORLATIX.Data.OLEDB
         public static bool CreateDatabase(string dataSource, string databaseName,
             string onFolder, string userName, string password, string options, out Exception error)
         {
-            string functionName = Data.AssemblyInfo[0] + ".OLEDB.ConnectionProvider";
-            Logging.FunctionEntry(functionName, "CreateDatabase");
+            string className = Data.AssemblyInfo[0] + ".OLEDB.ConnectionProvider";
+            Logging.FunctionEntry(className, "CreateDatabase");
 
             error = null;
 
@@ -295,7 +295,7 @@ namespace TORLATIX.Data.OLEDB
             catch (Exception exc)
             {
                 error = exc;
-                Data.GenerateError(functionName, "CreateDatabase", 8, exc, physicalDatabaseName);
+                Data.GenerateError(className, "CreateDatabase", DataErrors.CannotCreateDatabase, exc, physicalDatabaseName);
             }
             finally
             {
@@ -310,7 +310,7 @@ namespace TORLATIX.Data.OLEDB
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(dbEngine);
                 }
                 dbEngine = null;
-                Logging.FunctionExit(functionName, "CreateDatabase");
+                Logging.FunctionExit(className, "CreateDatabase");
             }
             return false;
         }
@@ -318,12 +318,12 @@ namespace TORLATIX.Data.OLEDB
         public static bool DropDatabase(string dataSource, string databaseName,
             string userName, string password, out Exception error)
         {
-            string functionName = Data.AssemblyInfo[0] + ".OLEDB.ConnectionProvider";
-            Logging.FunctionEntry(functionName, "DropDatabase");
+            string className = Data.AssemblyInfo[0] + ".OLEDB.ConnectionProvider";
+            Logging.FunctionEntry(className, "DropDatabase");
 
             error = null;
 
-            Logging.FunctionExit(functionName, "DropDatabase");
+            Logging.FunctionExit(className, "DropDatabase");
             return false;
         }
 
@@ -384,8 +384,8 @@ namespace TORLATIX.Data.OLEDB
                     m_connection.Open();
                 }
 
-                OleDbCommand command0 = new OleDbCommand(command, m_connection);
-                result = command0.ExecuteNonQuery();
+                OleDbCommand oleDbCommand = new OleDbCommand(command, m_connection);
+                result = oleDbCommand.ExecuteNonQuery();
             }
             catch (Exception exc)
             {
@@ -415,7 +415,7 @@ namespace TORLATIX.Data.OLEDB
 
         /// <summary>
         /// Values are written as quoted text. Single quotes in the version are doubled, and both
-        /// dates use ToSqlDate(6). The table name is inserted as given inside brackets.
+        /// dates use the ACC2003 date format. The table name is inserted as given inside brackets.
         /// </summary>
         public override bool UpdateVersion(string versionTable, Guid versionKey,
             string updateVersion, DateTime updateDateTime, out Exception error)
@@ -424,8 +424,8 @@ namespace TORLATIX.Data.OLEDB
 
             string command = "UPDATE [" + versionTable + "]"
                 + "  SET [VER_Version] = '" + EscapeSqlText(updateVersion) + "',"
-                + "      [VER_Date] = '" + updateDateTime.ToSqlDate(6) + "',"
-                + "      [VER_TimeStamp] = '" + DateTime.Now.ToSqlDate(6) + "'"
+                + "      [VER_Date] = '" + updateDateTime.ToSqlDate((int)DatabaseType.ACC2003) + "',"
+                + "      [VER_TimeStamp] = '" + DateTime.Now.ToSqlDate((int)DatabaseType.ACC2003) + "'"
                 + "  WHERE ([VER_PK] = '" + versionKey.ToString() + "');";
 
             // Zero matched rows still counts as success; only an execution error returns false.
@@ -457,7 +457,7 @@ namespace TORLATIX.Data.OLEDB
             string stmt = "INSERT INTO [" + logTable + "] ([L_PK], [L_Reference_REF], "
                 + "[L_Key], [L_Type], [L_DateTime], [L_Appendix], [L_Version], [L_Memo]) VALUES ('"
                 + Guid.NewGuid().ToString() + "', '" + logTag.ToString() + "', '"
-                + EscapeSqlText(logKey) + "', 'SQL-UPD', '" + DateTime.Now.ToSqlDate(6) + "', '"
+                + EscapeSqlText(logKey) + "', 'SQL-UPD', '" + DateTime.Now.ToSqlDate((int)DatabaseType.ACC2003) + "', '"
                 + EscapeSqlText(logDescr) + "', '" + EscapeSqlText(logVersion) + "', '" + EscapeSqlText(logSql) + "');";
             if (ExecuteCommand(stmt, out Exception _) < 0) return false;
 
@@ -557,9 +557,6 @@ namespace TORLATIX.Data.OLEDB
                 values = values.Substring(0, values.Length - 2);  // remove last ", "
                 command.CommandText = "INSERT INTO [" + table + "] (" + fields + ") VALUES (" + values + ")";
 
-                OleDbDataAdapter adapter = new OleDbDataAdapter();
-                adapter.InsertCommand = command;
-
                 return command;
             }
             return null;
@@ -647,9 +644,6 @@ namespace TORLATIX.Data.OLEDB
                 {
                     command.CommandText += " WHERE (" + where + ")";
                 }
-
-                OleDbDataAdapter adapter = new OleDbDataAdapter();
-                adapter.InsertCommand = command;
 
                 return command;
             }

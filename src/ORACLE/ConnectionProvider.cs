@@ -338,8 +338,8 @@ namespace TORLATIX.Data.ORACLE {
         /// <param name="error">The error message in the case of any occurred errors.</param>
         /// <returns>Determines if the database has been successfully created, FALSE otherwise.</returns>
         public static bool CreateDatabase(string dataSource, string databaseName, string onFolder, string userName, string password, out Exception error) {
-            var functionName = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
-            Logging.FunctionEntry(functionName, "CreateDatabase");
+            var className = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
+            Logging.FunctionEntry(className, "CreateDatabase");
 
             error = null;
             // The tablespace is named after the user name, in double quotes, so its case is
@@ -372,13 +372,13 @@ namespace TORLATIX.Data.ORACLE {
                 return true;
             } catch (Exception ex) {
                 error = ex;
-                Data.GenerateError(functionName, "CreateDatabase", (int)CoreLib.ERROR_CODES.CREATE_DATABASE_ERROR, ex, new object[] { sqlCommand });
+                Data.GenerateError(className, "CreateDatabase", (int)CoreLib.ERROR_CODES.CREATE_DATABASE_ERROR, ex, new object[] { sqlCommand });
                 return false;
             } finally {
                 // The connection is closed in every case, including when Open fails after the
                 // object was created.
                 if (connection != null) connection.Close();
-                Logging.FunctionExit(functionName, "CreateDatabase");
+                Logging.FunctionExit(className, "CreateDatabase");
             }
         }
 
@@ -392,10 +392,10 @@ namespace TORLATIX.Data.ORACLE {
         /// <param name="error">The error message in the case of any occurred errors.</param>
         /// <returns>Determines if the database has been successfully dropped, FALSE otherwise.</returns>
         public static bool DropDatabase(string dataSource, string databaseName, string userName, string password, out Exception error) {
-            var functionName = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
-            Logging.FunctionEntry(functionName, "DropDatabase");
+            var className = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
+            Logging.FunctionEntry(className, "DropDatabase");
             error = null;
-            Logging.FunctionExit(functionName, "DropDatabase");
+            Logging.FunctionExit(className, "DropDatabase");
             return false;
         }
 
@@ -512,8 +512,8 @@ namespace TORLATIX.Data.ORACLE {
         /// <param name="error">A return object of the error occurred while query execution.</param>
         /// <returns>Determines whether the backup writings are successfully finished, in that case TRUE is returned.</returns>
         public override bool BackupTo(string filePath, string description, out Exception error) {
-            var functionName = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
-            Logging.FunctionEntry(functionName, "CreateDatabase");
+            var className = Data.AssemblyInfo[0] + ".ORACLE.ConnectionProvider";
+            Logging.FunctionEntry(className, "CreateDatabase");
 
             error = null;
             BaseReaderWriter logger = new BaseReaderWriter();
@@ -554,13 +554,13 @@ namespace TORLATIX.Data.ORACLE {
                 // A failed copy must not leave the tablespace in backup mode.
                 ExecuteCommand("ALTER TABLESPACE \"" + m_connectionInfo.UserName + "\" END BACKUP", out Exception endError);
                 if (logger != null) logger.WriteText(ex.Message);
-                Data.GenerateError(functionName, "CreateDatabase", (int)CoreLib.ERROR_CODES.FILEIO_ERROR, ex, new object[] { filePath });
+                Data.GenerateError(className, "CreateDatabase", (int)CoreLib.ERROR_CODES.FILEIO_ERROR, ex, new object[] { filePath });
                 return false;
             } finally {
                 // The description file is closed on every path, so a partly written file is still
                 // released.
                 if (logger != null) logger.Close();
-                Logging.FunctionExit(functionName, "CreateDatabase");
+                Logging.FunctionExit(className, "CreateDatabase");
             }
         }
 
@@ -580,8 +580,8 @@ namespace TORLATIX.Data.ORACLE {
             // parameter; the dates are inlined as SQL date literals.
             string sqlCommand = "UPDATE \"" + versionTable + "\" " +
                                 " SET \"VER_Version\" = :pVersion, " +
-                                "     \"VER_Date\" = '" + CoreLib.ToSqlDate(updateDateTime, 3) + "', " +
-                                "     \"VER_TimeStamp\" = '" + CoreLib.ToSqlDate(DateTime.Now, 3) + "' " +
+                                "     \"VER_Date\" = '" + CoreLib.ToSqlDate(updateDateTime, (int)DatabaseType.ORACLE) + "', " +
+                                "     \"VER_TimeStamp\" = '" + CoreLib.ToSqlDate(DateTime.Now, (int)DatabaseType.ORACLE) + "' " +
                 " WHERE REGEXP_LIKE(VER_PK, '" + CoreLib.ToRAWString(versionKey) + "')";
             var parameters = new Dictionary<string, object> { { "pVersion", updateVersion } };
             // A negative result means failure. Zero rows updated still returns true.
@@ -621,7 +621,7 @@ namespace TORLATIX.Data.ORACLE {
             // is stored in L_Reference_REF, which ExistSqlUpdate later searches.
             string sqlCommand = "INSERT INTO \"" + logTable + "\" (\"L_PK\", \"L_Reference_REF\", \"L_Key\", \"L_Type\", \"L_DateTime\", \"L_Appendix\", " +
                                            "\"L_Version\", \"L_Memo\") VALUES ('" + CoreLib.ToRAWString(Guid.NewGuid()) + "', '" + CoreLib.ToRAWString(logTag) + "', " +
-                                           ":pKey, 'SQL-UPD', '" + CoreLib.ToSqlDate(DateTime.Now, 3) + "', :pDescr, :pVersion, :pMemo)";
+                                           ":pKey, 'SQL-UPD', '" + CoreLib.ToSqlDate(DateTime.Now, (int)DatabaseType.ORACLE) + "', :pDescr, :pVersion, :pMemo)";
             // Free text such as the description and the SQL memo is bound as parameters, so quotes
             // in it do not break the statement.
             var parameters = new Dictionary<string, object> {
@@ -699,8 +699,6 @@ namespace TORLATIX.Data.ORACLE {
 
                 // The table is qualified by schemaType when one is given.
                 insertCommand.CommandText = "INSERT INTO " + (string.IsNullOrEmpty(schemaType) ? "" : "\"" + schemaType + "\".") + "\"" + table + "\" (" + sqlCommandFields + ") VALUES (" + sqlCommandValues + ")";
-                OracleDataAdapter adapter = new OracleDataAdapter();
-                adapter.InsertCommand = insertCommand;
                 return insertCommand;
             }
             return null;
@@ -758,8 +756,6 @@ namespace TORLATIX.Data.ORACLE {
                 // Without a where clause, the UPDATE applies to every row of the table. The clause
                 // is inserted as raw SQL inside parentheses.
                 if (!string.IsNullOrEmpty(where)) updateCommand.CommandText += " WHERE (" + where + ")";
-                OracleDataAdapter adapter = new OracleDataAdapter();
-                adapter.InsertCommand = updateCommand;
                 return updateCommand;
             }
             return null;
@@ -802,13 +798,13 @@ namespace TORLATIX.Data.ORACLE {
         /// <returns>Determines whether the selection has been successfully prepared.</returns>
         public override bool Prepare(string table, string selectSql, out Exception error) {
 
-            bool retValue = false;
+            bool closeConnection = false;
             error = null;
             try {
                 // (1) Open the database connection
                 if (m_connector.Connection.State != ConnectionState.Open) {
                     m_connector.Open();
-                    retValue = true;
+                    closeConnection = true;
                 }
 
                 // (2) If the selectSQL is empty read all records
@@ -825,7 +821,7 @@ namespace TORLATIX.Data.ORACLE {
                 m_command = m_command.Replace("'[", "'{").Replace("]'", "}'");        // geometry in sqlHelper are referred to as [geometry] which leads to errors
                 selectCommand.CommandType = CommandType.Text;
                 selectCommand.CommandText = m_command;
-                m_dataReader = selectCommand.ExecuteReader(retValue ? CommandBehavior.CloseConnection : CommandBehavior.Default);
+                m_dataReader = selectCommand.ExecuteReader(closeConnection ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                 return true;    // completed successfully
             } catch (Exception ex) {
                 error = ex;
@@ -835,7 +831,7 @@ namespace TORLATIX.Data.ORACLE {
                 // reading from an earlier query.
                 m_fieldCount = 0;
             } finally {
-                if (retValue && m_dataReader == null)
+                if (closeConnection && m_dataReader == null)
                     m_connector.Close();
             }
             return false;
@@ -858,13 +854,13 @@ namespace TORLATIX.Data.ORACLE {
             // (1) Indicates whether the fields are partly selected by the query
             bool allFields = fields.Count() <= 0;
 
-            bool retValue = false;
+            bool closeConnection = false;
             error = null;
             try {
                 // (1) Open the database connection
                 if (m_connector.Connection.State != ConnectionState.Open) {
                     m_connector.Open();
-                    retValue = true;
+                    closeConnection = true;
                 }
 
                 // (2) If the selectSQL is empty read all records
@@ -877,7 +873,7 @@ namespace TORLATIX.Data.ORACLE {
                 m_command = m_command.Replace("'[", "'{").Replace("]'", "}'");        // geometry in sqlHelper are referred to as [geometry] which leads to errors
                 selectCommand.CommandType = CommandType.Text;
                 selectCommand.CommandText = m_command;
-                m_dataReader = selectCommand.ExecuteReader(retValue ? CommandBehavior.CloseConnection : CommandBehavior.Default);
+                m_dataReader = selectCommand.ExecuteReader(closeConnection ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                 m_fieldCount = m_dataReader.FieldCount;
 
                 // (4) Map the fields to the internally handled values
@@ -899,7 +895,7 @@ namespace TORLATIX.Data.ORACLE {
                 m_dataReader = null;
                 m_fieldCount = 0;
             } finally {
-                if (retValue && m_dataReader == null) m_connector.Close();
+                if (closeConnection && m_dataReader == null) m_connector.Close();
             }
             return false;
         }
@@ -913,9 +909,8 @@ namespace TORLATIX.Data.ORACLE {
             // The field name is looked up in upper case. Unknown names, a missing reader and
             // unmapped columns with a negative index all return null.
             if ((m_dataReader != null) && (!string.IsNullOrEmpty(fieldName)) && m_fields.ContainsKey(fieldName.ToUpperInvariant())) {
-                int mappedIdx = m_fields[fieldName.ToUpperInvariant()].Index;
-                int idx = mappedIdx;
-                if ((mappedIdx >= 0) && (idx < m_fieldCount))
+                int idx = m_fields[fieldName.ToUpperInvariant()].Index;
+                if ((idx >= 0) && (idx < m_fieldCount))
                     try {
                         var val = m_dataReader.GetValue(idx);
                         if (val != DBNull.Value) {

@@ -124,8 +124,8 @@ namespace TORLATIX.Data.SQLCE
             // A path starting with "\\" or with a drive letter is used as given; anything else is
             // resolved against the folder of the executing assembly. The Substring calls need at
             // least two characters, so a shorter data source throws here.
-            if (Convert.ToString(dataSource).Substring(0, 2).Equals(@"\\") ||
-                Convert.ToString(dataSource).Substring(1, 1).Equals(":"))
+            if (dataSource.Substring(0, 2).Equals(@"\\") ||
+                dataSource.Substring(1, 1).Equals(":"))
             {
                 dataPath = dataSource;
             }
@@ -224,7 +224,7 @@ namespace TORLATIX.Data.SQLCE
                 }
                 catch (Exception ex)
                 {
-                    throw Data.GenerateError("SQLCE.ConnectionProvider", "Connection", 13,
+                    throw Data.GenerateError("SQLCE.ConnectionProvider", "Connection", DataErrors.CannotCreateConnection,
                         ex, m_connectionString);
                 }
 
@@ -281,11 +281,7 @@ namespace TORLATIX.Data.SQLCE
                 
                 m_connectionInfo.DatabaseName = Path.GetFileName(fileData);
                 m_connectionInfo.ConnectionString = m_connectionString;
-
-                return;
             }
-
-            return;
         }
 
         /// <summary>
@@ -395,8 +391,8 @@ namespace TORLATIX.Data.SQLCE
         /// <returns>true if ok else false</returns>
         public static bool CreateDatabase(string dataSource, string databaseName, string onFolder, string userName, string password, out Exception error)
         {
-            string problemIdentification = Data.AssemblyInfo[0] + ".SQLCE.ConnectionProvider";
-            Core.Logging.FunctionEntry(problemIdentification, "CreateDatabase");
+            string className = Data.AssemblyInfo[0] + ".SQLCE.ConnectionProvider";
+            Core.Logging.FunctionEntry(className, "CreateDatabase");
 
             error = null;
 
@@ -418,25 +414,25 @@ namespace TORLATIX.Data.SQLCE
                                         + ";SSCE:Max Database Size=4091"
                                         + ";Encrypt=False"
                                         + ";";
-            SqlCeEngine cpe = null;
+            SqlCeEngine engine = null;
             try
             {
                 // Any existing file at the path is deleted first, so creating a database
                 // overwrites it.
                 CoreLib.DeleteFile(filePath);
-                cpe = new SqlCeEngine(connectionString);
-                cpe.CreateDatabase();
+                engine = new SqlCeEngine(connectionString);
+                engine.CreateDatabase();
                 return true;
             }
             catch (Exception ex)
             {
                 error = ex;
-                Data.GenerateError(problemIdentification, "CreateDatabase", 8, ex, connectionString);
+                Data.GenerateError(className, "CreateDatabase", DataErrors.CannotCreateDatabase, ex, connectionString);
             }
             finally
             {
-                cpe?.Dispose();cpe = null;
-                Core.Logging.FunctionExit(problemIdentification, "CreateDatabase");
+                engine?.Dispose();engine = null;
+                Core.Logging.FunctionExit(className, "CreateDatabase");
             }
             return false;
         }
@@ -450,8 +446,8 @@ namespace TORLATIX.Data.SQLCE
         /// <returns>true if ok else false</returns>
         public static bool DropDatabase(string dataSource, string databaseName, string userName, string password, out Exception error)
         {
-            string problemIdentification = Data.AssemblyInfo[0] + ".SQLCE.ConnectionProvider";
-            Core.Logging.FunctionEntry(problemIdentification, "DropDatabase");
+            string className = Data.AssemblyInfo[0] + ".SQLCE.ConnectionProvider";
+            Core.Logging.FunctionEntry(className, "DropDatabase");
 
             error = null;
 
@@ -473,11 +469,11 @@ namespace TORLATIX.Data.SQLCE
             catch (Exception ex)
             {
                 error = ex;
-                Data.GenerateError(problemIdentification, "DropDatabase", 8, ex, filePath);
+                Data.GenerateError(className, "DropDatabase", DataErrors.CannotCreateDatabase, ex, filePath);
             }
             finally
             {
-                Core.Logging.FunctionExit(problemIdentification, "DropDatabase");
+                Core.Logging.FunctionExit(className, "DropDatabase");
             }
             return false;
         }
@@ -576,8 +572,8 @@ namespace TORLATIX.Data.SQLCE
         /// <returns>true if ok else false</returns>
         public override bool BackupTo(string filePath, string description, out Exception error)
         {
-            string problemIdentification = Data.AssemblyInfo[0] + ".SQLCE.ConnectionProvider";
-            Core.Logging.FunctionEntry(problemIdentification, "BackupTo");
+            string className = Data.AssemblyInfo[0] + ".SQLCE.ConnectionProvider";
+            Core.Logging.FunctionEntry(className, "BackupTo");
 
             error = null;
 
@@ -603,12 +599,12 @@ namespace TORLATIX.Data.SQLCE
             {
                 error = ex;
                 writer?.WriteText(ex.Message);
-                Data.GenerateError(problemIdentification, "BackupTo", 12, ex, filePath);
+                Data.GenerateError(className, "BackupTo", 12, ex, filePath);
             }
             finally
             {
                 writer?.Close();
-                Core.Logging.FunctionExit(problemIdentification, "BackupTo");
+                Core.Logging.FunctionExit(className, "BackupTo");
             }
             return false;
         }
@@ -774,9 +770,6 @@ namespace TORLATIX.Data.SQLCE
                 colValues = colValues.Substring(0, colValues.Length - 2);
                 cmd.CommandText = "INSERT INTO [" + table + "] (" + colNames + ") " +
                                   "VALUES (" + colValues + ")";
-                SqlCeDataAdapter da = new SqlCeDataAdapter();
-                da.InsertCommand = cmd;
-
                 return cmd;
             }
 
@@ -849,8 +842,6 @@ namespace TORLATIX.Data.SQLCE
                 {
                     cmd.CommandText = cmd.CommandText + " WHERE (" + where + ")";
                 }
-                SqlCeDataAdapter da = new SqlCeDataAdapter();
-                da.InsertCommand = cmd;
                 return cmd;
             }
 

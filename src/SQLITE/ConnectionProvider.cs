@@ -218,9 +218,9 @@ namespace TORLATIX.Data.SQLITE
                 // The new database is built next to the source under a GUID name. The source file
                 // is only replaced after the whole file has been written.
                 string tempDb = Path.Combine(Path.GetDirectoryName(dbFile), Guid.NewGuid().ToString() + ".$$$");
-                using (var cConnection = new SQLiteConnection(ConnectionProvider.CreateConnectionString(tempDb), true))
+                using (var tempConnection = new SQLiteConnection(ConnectionProvider.CreateConnectionString(tempDb), true))
                 {
-                    cConnection.Open();
+                    tempConnection.Open();
                     foreach (DataRow row in dtTables.Rows)
                     {
                         var tableName = row.Field<string>("name");
@@ -232,7 +232,7 @@ namespace TORLATIX.Data.SQLITE
                         // The original CREATE statement from sqlite_master is replayed, so the new
                         // table keeps the same schema as the source table.
                         string sql = row.Field<string>("sql");
-                        using (var cmd = cConnection.CreateCommand())
+                        using (var cmd = tempConnection.CreateCommand())
                         {
                             //create table(s)
                             cmd.CommandText = sql;
@@ -288,7 +288,7 @@ namespace TORLATIX.Data.SQLITE
                         }
                     }
 
-                    using (var cmd = cConnection.CreateCommand())
+                    using (var cmd = tempConnection.CreateCommand())
                     {
                         //create view(s)
                         foreach (DataRow row in dtViews.Rows)
@@ -301,7 +301,7 @@ namespace TORLATIX.Data.SQLITE
                             }
                         }   
                     }
-                    cConnection.Close();
+                    tempConnection.Close();
 
                     if (notificationMessage != null)
                     {
@@ -327,7 +327,7 @@ namespace TORLATIX.Data.SQLITE
         }
         #endregion
 
-        #region Constuctor
+        #region Constructor
 
         /// <summary>
         /// Constuctor
@@ -337,21 +337,21 @@ namespace TORLATIX.Data.SQLITE
             m_providerName = ConnectionProvider.OPTION_PROVIDER;
 
             //set the data source
-            string dataSourceUnix = dataSource;
+            string dataPath = dataSource;
             // UNC paths and drive-letter paths are used as given. Any other path is resolved
             // relative to the folder of the executing assembly.
-            if (Convert.ToString(dataSource).StartsWith(@"\\", StringComparison.Ordinal) || (Convert.ToString(dataSource).Length > 1 && Convert.ToString(dataSource).Substring(1, 1).Equals(@":")))
+            if (dataSource.StartsWith(@"\\", StringComparison.Ordinal) || (dataSource.Length > 1 && dataSource.Substring(1, 1).Equals(@":")))
             {
-                dataSourceUnix = dataSource;
+                dataPath = dataSource;
             }
             else
             {
                 //make it absolut => consider that the assembly is located here in server\
-                dataSourceUnix = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), dataSource));
+                dataPath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), dataSource));
             }
 
             //build the connection string
-            string dbName = Path.Combine(dataSourceUnix, databaseName??"");
+            string dbName = Path.Combine(dataPath, databaseName??"");
             // ".db3" is appended only when a database name is given. Without one, dbName is just
             // the folder.
             if (!string.IsNullOrEmpty(databaseName))
@@ -374,7 +374,7 @@ namespace TORLATIX.Data.SQLITE
             }
 
             m_connectionInfo.DatabaseType = DatabaseType.SQLITE;
-            m_connectionInfo.DataSource = dataSourceUnix;
+            m_connectionInfo.DataSource = dataPath;
             if (!string.IsNullOrEmpty(databaseName))
                 m_connectionInfo.DatabaseName = Path.GetFileName(dbName);
             else
@@ -606,9 +606,9 @@ namespace TORLATIX.Data.SQLITE
         /// <returns></returns>
         public static bool CreateDatabase(string dataSource, string databaseName, string onFolder, string userName, string password, out System.Exception error)
         {
-            string fallbackFunction = Data.AssemblyInfo[0] + ".SQLITE.ConnectionProvider";
+            string className = Data.AssemblyInfo[0] + ".SQLITE.ConnectionProvider";
 
-            Logging.FunctionEntry(fallbackFunction, "CreateDatabase");
+            Logging.FunctionEntry(className, "CreateDatabase");
             error = null;
             if(string.IsNullOrEmpty(onFolder))
             {
@@ -632,11 +632,11 @@ namespace TORLATIX.Data.SQLITE
             catch (System.Exception exc)
             {
                 error = exc;
-                Data.GenerateError(fallbackFunction, "CreateDatabase", (int)ErrorsBase.ErrorCode.ERR_DATA_UNABLE_CREATE_DATABASE, exc, db3File);
+                Data.GenerateError(className, "CreateDatabase", (int)ErrorsBase.ErrorCode.ERR_DATA_UNABLE_CREATE_DATABASE, exc, db3File);
             }
             finally
             {
-                Logging.FunctionExit(fallbackFunction, "CreateDatabase");
+                Logging.FunctionExit(className, "CreateDatabase");
             }
             return false;
         }
@@ -652,9 +652,9 @@ namespace TORLATIX.Data.SQLITE
         /// <returns></returns>
         public static bool DropDatabase(string dataSource, string databaseName, string userName, string password, out System.Exception error)
         {
-            string fallbackFunction = Data.AssemblyInfo[0] + ".SQLITE.ConnectionProvider";
+            string className = Data.AssemblyInfo[0] + ".SQLITE.ConnectionProvider";
 
-            Logging.FunctionEntry(fallbackFunction, "DropDatabase");
+            Logging.FunctionEntry(className, "DropDatabase");
             error = null;
             string source = dataSource;
             if (!string.IsNullOrEmpty(databaseName))
@@ -674,11 +674,11 @@ namespace TORLATIX.Data.SQLITE
             catch (System.Exception exc)
             {
                 error = exc;
-                Data.GenerateError(fallbackFunction, "DropDatabase", (int)ErrorsBase.ErrorCode.ERR_DATA_UNABLE_CREATE_DATABASE, exc, source);
+                Data.GenerateError(className, "DropDatabase", (int)ErrorsBase.ErrorCode.ERR_DATA_UNABLE_CREATE_DATABASE, exc, source);
             }
             finally
             {
-                Logging.FunctionExit(fallbackFunction, "DropDatabase");
+                Logging.FunctionExit(className, "DropDatabase");
             }
             return false;
         }
@@ -782,8 +782,8 @@ namespace TORLATIX.Data.SQLITE
         /// <returns></returns>
         public override bool BackupTo(string filePath, string description, out System.Exception error)
         {
-            string fallbackFunction = Data.AssemblyInfo[0] + ".SQLITE.ConnectionProvider";
-            Logging.FunctionEntry(fallbackFunction, "BackupTo");
+            string className = Data.AssemblyInfo[0] + ".SQLITE.ConnectionProvider";
+            Logging.FunctionEntry(className, "BackupTo");
             error = null;
             BaseReaderWriter writer = new BaseReaderWriter();
             // The description file is opened before the copy so that a failure message can still
@@ -814,13 +814,13 @@ namespace TORLATIX.Data.SQLITE
                 {
                     writer.WriteText(exc.Message);
                 }
-                Data.GenerateError(fallbackFunction, "BackupTo", (int)ErrorsBase.ErrorCode.ERR_DATA_UNABLE_WRITE_BACKUP_FILE, exc, filePath);
+                Data.GenerateError(className, "BackupTo", (int)ErrorsBase.ErrorCode.ERR_DATA_UNABLE_WRITE_BACKUP_FILE, exc, filePath);
             }
             finally
             {
                 if (writer != null)
                     writer.Close();
-                Logging.FunctionExit(fallbackFunction, "BackupTo");
+                Logging.FunctionExit(className, "BackupTo");
             }
             return false;
         }
@@ -1005,9 +1005,6 @@ namespace TORLATIX.Data.SQLITE
                 // Insert
                 cmd.CommandText = "INSERT INTO [" + table + "] (" + fieldMap + ") VALUES (" + valuesMap + ")";
 
-                var adapter = new System.Data.SQLite.SQLiteDataAdapter();
-                adapter.InsertCommand = cmd;
-
                 return cmd;
             }
             return null;
@@ -1076,9 +1073,6 @@ namespace TORLATIX.Data.SQLITE
                 {
                         cmd.CommandText += " WHERE (" + where + ")";
                 }
-
-                var adapter = new System.Data.SQLite.SQLiteDataAdapter();
-                adapter.InsertCommand = cmd;
 
                 return cmd;
             }

@@ -378,8 +378,6 @@ namespace TORLATIX.Data.XML
                 colList = colList.Substring(0, colList.Length - 2);
                 valList = valList.Substring(0, valList.Length - 2);
                 command.CommandText = "INSERT INTO [" + table + "] (" + colList + ") VALUES (" + valList + ")";
-                XmlDataAdapter adapter = new XmlDataAdapter();
-                adapter.InsertCommand = (DbCommand)command;
                 return command;
             }
             return null;
@@ -443,8 +441,6 @@ namespace TORLATIX.Data.XML
                 // table is updated.
                 if (!string.IsNullOrEmpty(where))
                     command.CommandText = command.CommandText + " WHERE (" + where + ")";
-                XmlDataAdapter adapter = new XmlDataAdapter();
-                adapter.InsertCommand = (DbCommand)command;
                 return command;
             }
             return null;
