@@ -207,7 +207,7 @@ namespace TORLATIX.Data.XML
         /// <returns> True when succeeding. </returns>
         public static bool CreateDatabase(string dataSource, string databaseName, string onFolder, string userName, string password, out Exception error)
         {
-            string FULLCLASS_NAME = Data.AssemblyInfo[0] + ".XML.ConnectionProvisder";
+            string FULLCLASS_NAME = Data.AssemblyInfo[0] + ".XML." + nameof(ConnectionProvider);
             Logging.FunctionEntry(FULLCLASS_NAME, "CreateDatabase");
             error = null;
             // With no target folder the data source is used, and with neither the name is taken
